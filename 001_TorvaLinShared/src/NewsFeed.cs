@@ -117,8 +117,8 @@ public static class NewsFeed
         catch { }
     }
 
-    /// <summary>Parses <paramref name="who"/>'s part of a feed document — the device audience gets the entries
-    /// as device highlights, clients as client highlights. Missing top-level <c>programa</c> is accepted.
+    /// <summary>Parses <paramref name="who"/>'s part of a feed document — the technician audience gets the entries
+    /// in the technician list, customers in the customer list. Missing top-level <c>programa</c> is accepted.
     /// <c>true</c> iff the shape is usable; <paramref name="releases"/> may then still be empty.</summary>
     public static bool TryParse(ReadOnlyMemory<byte> json, NewsAudience who, out IReadOnlyList<NewsRelease> releases)
     {
@@ -164,12 +164,12 @@ public static class NewsFeed
                         // The Spanish title falls back to English, but not the reverse, so ti may
                         // stay blank while te is filled.
                         if (te.Length == 0) te = ti;                                // present it in EN, not blank
-                        items.Add(new NewsItem(News.ParseKind(Str(it, "tipo")) ?? NewsKind.Fix, News.IconOrDefault(Str(it, "icono")), te, ti,
+                        items.Add(new NewsItem(News.ParseKind(Str(it, "tipo")) ?? NewsKind.Fixed, News.IconOrDefault(Str(it, "icono")), te, ti,
                             Clean(Str(it, "detalle_es"), 240), Clean(Str(it, "detalle_en"), 240)));
                     }
-                list.Add(who == NewsAudience.Device            // device reads the device list; clients read the client list
-                    ? new NewsRelease(version, date, Highlights: items, ClientHighlights: Array.Empty<NewsItem>(), Revision: revision)
-                    : new NewsRelease(version, date, Highlights: Array.Empty<NewsItem>(), ClientHighlights: items, Revision: revision));
+                list.Add(who == NewsAudience.Technician        // the technician reads the technician list; customers read the customer list
+                    ? new NewsRelease(version, date, Technician: items, Customer: Array.Empty<NewsItem>(), Revision: revision)
+                    : new NewsRelease(version, date, Technician: Array.Empty<NewsItem>(), Customer: items, Revision: revision));
             }
             // Returns true even when every entry was dropped, so an empty list is still cached and
             // shown as a server result.

@@ -47,7 +47,7 @@ public sealed class DemoUsbIpHost : IUsbIpHost
         {
             return Task.FromResult(_devs
                 .Select(d => new LocalUsbDevice(d.BusId, d.Vid.ToString("x4"), d.Pid.ToString("x4"), d.Name,
-                    Shareable: true, Captured: _inUse.Contains(d.BusId)))
+                    Bound: true, Attached: _inUse.Contains(d.BusId)))
                 .ToList());
         }
     }

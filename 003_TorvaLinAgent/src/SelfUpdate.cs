@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using TorvaLin.Shared;
+using TorvaLin.Shared.Protocol;
 
 namespace TorvaLin.Agent;
 
@@ -12,7 +13,7 @@ public sealed record UpdateInfo(string Version, string Url, string Sha256, bool 
     /// versiones mayores a la instalada. La huella se verifica en local al terminar, así un origen
     /// comprometido no puede sustituir el binario.
     /// <c>required</c> viene del comando: exige la actualización antes de usar nada.</summary>
-    public static UpdateInfo? From(Protocol.Msg m, string current, bool required = false)
+    public static UpdateInfo? From(Msg m, string current, bool required = false)
     {
         if (string.IsNullOrWhiteSpace(m.LatestVersion) ||
             string.IsNullOrWhiteSpace(m.DownloadUrl) ||
@@ -218,6 +219,20 @@ public static partial class SelfUpdate
 
     /// <summary>Descarta un archivo descargado.</summary>
     public static void Discard(string file) => TryDelete(file);
+
+    /// <summary>Mueve <paramref name="from"/> a <paramref name="to"/>; un antivirus o el indexador pueden
+    /// tener el archivo abierto un momento, así que se reintenta unas veces antes de rendirse.</summary>
+    private static void MoveWithRetry(string from, string to, bool overwrite)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { File.Move(from, to, overwrite); return; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException && attempt < 10 && File.Exists(from))
+            {
+                Thread.Sleep(200 * attempt);
+            }
+        }
+    }
 
     private static void TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch { } }
 }

@@ -2,15 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace TorvaLin.Shared.Screen;
 
-/// <summary>Tipo de contenido que viaja por el puente del portapapeles.</summary>
-public enum ClipboardKind : byte
-{
-    None = 0,
-    Text = 1,
-    Image = 2,
-    Files = 3
-}
-
 /// <summary>Snapshot del portapapeles del host: texto, rutas o una imagen ya codificada.</summary>
 public sealed record ClipboardSnapshot(
     [property: JsonPropertyName("kind")] ClipboardKind Kind,
@@ -22,7 +13,7 @@ public sealed record ClipboardSnapshot(
     /// Shared instance returned for every empty input. Its Text, Files and Png are all null, so
     /// they are left out of the JSON.
     /// </summary>
-    public static readonly ClipboardSnapshot Empty = new(ClipboardKind.None);
+    public static readonly ClipboardSnapshot Empty = new(ClipboardKind.Empty);
 
     /// <summary>
     /// An empty or null text gives Empty instead of a Text snapshot with nothing in it.

@@ -23,7 +23,7 @@ namespace TorvaLin.Shared.Screen;
             c = default;
             if (p.Length < Size) return false;
             // un motivo raro no tumba la cancelación, que solo dice "para"
-            TransferError reason = p[4] is >= 1 and <= 13 ? (TransferError)p[4] : TransferError.Canceled;
+            TransferError reason = p[4] is >= 1 and <= 13 ? (TransferError)p[4] : TransferError.Cancelled;
             c = new FileCancel(BinaryPrimitives.ReadUInt32BigEndian(p), reason);
             return true;
         }

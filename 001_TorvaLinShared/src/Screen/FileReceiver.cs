@@ -29,7 +29,7 @@ public sealed class FileReceiver
 
 	private readonly TransferSide _side;
 	private readonly ITransferFiles _files;
-	private readonly System.Func<TransferInfo, string> _destination;
+	private readonly System.Func<TransferInfo, string?> _destination;
 	private readonly object _gate = new();
 	private readonly TransferEvents _events = new();
 	private readonly Queue<TransferFrame> _replies = new();
@@ -40,7 +40,7 @@ public sealed class FileReceiver
 	private bool _holdAcks;
 
 	public FileReceiver(TransferSide side, ITransferFiles files,
-	                    System.Func<TransferInfo, string> destination)
+	                    System.Func<TransferInfo, string?> destination)
 	{
 		_side = side;
 		_files = files;
@@ -273,7 +273,7 @@ public sealed class FileReceiver
 		_active = null;
 		RemoveEmptyFolders(job);
 		Reply(new TransferFrame(TransferTypes.FileAck(_side),
-			new FileAck(job.Id, job.Received, (ushort)job.FilesOk, (byte)(TransferAckBits.Accept | TransferAckBits.Done)).ToBytes()));
+			new FileAck(job.Id, job.Received, (ushort)job.FilesOk, (byte)(FileAck.FlagAccepted | FileAck.FlagDone)).ToBytes()));
 		Report(job, TransferError.None);
 	}
 
@@ -406,7 +406,7 @@ public sealed class FileReceiver
 				job.AcceptSent = true;
 				job.LastAcked = job.Received;
 				frame = new TransferFrame(TransferTypes.FileAck(_side),
-					new FileAck(job.Id, job.Received, (ushort)job.FilesOk, (byte)TransferAckBits.Accept).ToBytes());
+					new FileAck(job.Id, job.Received, (ushort)job.FilesOk, FileAck.FlagAccepted).ToBytes());
 				return true;
 			}
 			return false;

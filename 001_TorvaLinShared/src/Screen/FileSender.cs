@@ -75,9 +75,9 @@ public sealed class FileSender {
 
     // Quién puede mandar con qué propósito.
     public static bool CanSend(TransferSide side, TransferPurpose purpose)
-        => side == TransferSide.Service
+        => side == TransferSide.Customer
             ? purpose == TransferPurpose.ClipboardCopy
-            : purpose is TransferPurpose.FileDrop or TransferPurpose.Update;
+            : purpose is TransferPurpose.Drop or TransferPurpose.Paste;
 
     // Si ya hay uno activo, el envío va a la cola y espera su turno; `null` si la
     // cola está llena. Un `id` distinto de 0 tiene que ser de este lado y no estar
@@ -334,7 +334,7 @@ public sealed class FileSender {
             new FileEnd(job.Id, (ushort)job.Index, ok).ToBytes());
         if (ok) job.FilesOk++;
 
-        var done = new TransferFileDone(job.Id, job.Info.Purpose, intoDownloads: true,
+        var done = new TransferFileDone(job.Id, job.Info.Purpose, Outgoing: true,
             item.Name, item.Size, ok);
         _events.Add(() => FileDone?.Invoke(done));
 

@@ -370,6 +370,27 @@ public sealed partial class TransferLink : IDisposable
         return Start(plan, purpose, null, out error);
     }
 
+    /// <summary>
+    /// Pone el plan en la cola del emisor: el id del envío, o 0 con el motivo. Lo pegado se anota
+    /// con sus rutas para darlas por compartidas cuando llegue entero.
+    /// </summary>
+    private uint Start(TransferPlan plan, TransferPurpose purpose, IReadOnlyList<string>? paths, out TransferError error)
+    {
+        // The id is taken first so the paths are noted before the sender can finish the job.
+        uint id = _sender.NextId();
+        bool pasting = purpose == TransferPurpose.Paste && paths != null;
+        if (pasting) lock (_gate) _pasting[id] = paths!;
+        if (_sender.Enqueue(plan, purpose, id) == null)
+        {
+            if (pasting) lock (_gate) _pasting.Remove(id);
+            error = TransferError.Busy;
+            return 0;
+        }
+        error = TransferError.None;
+        RaiseReady();
+        return id;
+    }
+
     private bool CanStart(TransferPurpose purpose) => !_disposed && _side == TransferSide.Technician
         && FileSender.CanSend(_side, purpose) && FilesOn;
 
@@ -434,8 +455,8 @@ public sealed partial class TransferLink : IDisposable
     public void Reset()
     {
         // Nothing is sent to the other side here, and the queued frames are cleared further down.
-        _sender.CancelAll(TransferError.Stopped, notify: false);
-        _receiver.CancelAll(TransferError.Stopped, notify: false);
+        _sender.CancelAll(TransferError.Stopped, tellPeer: false);
+        _receiver.CancelAll(TransferError.Stopped, tellPeer: false);
         _clip.Reset();
 
         bool wasEnabled, hadOffer;
@@ -790,7 +811,7 @@ public sealed partial class TransferLink : IDisposable
         lock (_gate) _pulled.Remove(result.Info.Id);
         // Lo recibido para este lado vuelve al portapapeles enseguida.
         if (result.Ok && result.TopLevel.Count > 0
-            && result.Info.Purpose == (_side == TransferSide.Technician ? TransferPurpose.ClipboardCopy : TransferPurpose.ClientToServer))
+            && result.Info.Purpose == (_side == TransferSide.Technician ? TransferPurpose.ClipboardCopy : TransferPurpose.Paste))
             result = result with { OnClipboard = SetClipboardFiles(result.TopLevel) };
 
         Forward(() => Finished?.Invoke(result));

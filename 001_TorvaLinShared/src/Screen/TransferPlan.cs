@@ -39,6 +39,9 @@ public sealed class TransferPlan
     private const long MaxFileSize = 4L << 30;    // largest single file
     private const long MaxTotal = 8L << 30;       // largest transfer in all
 
+    /// <summary>Bytes a sender may have unacknowledged when a transfer starts (see TransferWindow).</summary>
+    public const int InitialWindow = 65536;
+
     public static TransferPlan? Build(ITransferFiles files, IReadOnlyList<string> paths,
                                       out TransferError error, out string? offending)
     {

@@ -19,7 +19,7 @@ public sealed class TransferWindow
 	private long _best = int.MaxValue;   // la latencia más corta vista
 	private long _lastShrink = long.MinValue;
 
-	public TransferWindow(long max, System.Func<long>? clock = null)
+	public TransferWindow(System.Func<long>? clock = null)
 	{
 		_clock = clock ?? (() => System.Environment.TickCount64);
 	}

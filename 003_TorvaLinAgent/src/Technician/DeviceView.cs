@@ -15,13 +15,13 @@ public sealed record DeviceView(
     DeviceInfo Info, bool Want, bool Mounted, bool Mounting, string? Error,
     bool Requested = false, bool Denied = false)
 {
-    // `MountState.Requested` — the spec's own term "a client `device.request` is pending for this device"
-    // — is what the button reads instead of greying on any unmodelled reason (mock.html §5:
+    // `MountState.Queued` — "a client `device.request` is pending for this device" in the spec's words —
+    // is what the button reads instead of greying on any unmodelled reason (mock.html §5:
     // "without this a server running before Stage 2 just greys").
     public MountState State => Mounted ? MountState.Mounted
-        : Want && Requested && Info.NeedsPermission ? MountState.Requested
-        : Want && !Info.Present ? MountState.Waiting // mock.html §5: PC selected but device gone private
-        : Want && Error is { } && !Mounting ? MountState.Error // failed attempt, not "still mounting"
+        : Want && Requested && Info.NeedsPermission ? MountState.Queued
+        : Want && !Info.Present ? MountState.WaitingForDevice // mock.html §5: PC selected but device gone private
+        : Want && Error is { } && !Mounting ? MountState.Failed // failed attempt, not "still mounting"
         : Want ? MountState.Mounting
         : !Info.NeedsPermission && !Info.Present ? MountState.Empty
         : !Info.NeedsPermission ? MountState.Available

@@ -18,5 +18,5 @@ public sealed record SessionView(
     public bool ScreenControlAllowed { get; init; }
 
     /// <summary>Where the live-screen pane is right now.</summary>
-    public ScreenPhase Screen { get; init; } = ScreenPhase.Idle;
+    public ScreenPhase Screen { get; init; } = ScreenPhase.None;
 }

@@ -19,7 +19,7 @@ public static partial class TechUsbPnp
         Task<int> ApplyActionsAsync(IReadOnlyList<ProvisionAction> actions, CancellationToken ct);
     }
 
-    private sealed partial class Win32TechUsbPnpBackend : ITechUsbPnpBackend
+    private sealed partial class Win32TechUsbPnpBackend : SetupApi, ITechUsbPnpBackend
     {
         public static readonly Win32TechUsbPnpBackend Instance = new();
         /// <summary>
@@ -27,32 +27,40 @@ public static partial class TechUsbPnp
         /// value on failure.
         /// </summary>
         private static readonly nint InvalidHandleValue = new(-1);
-        private const uint DIGCF_PRESENT = 0x0000_0002;
-        private const uint DIGCF_ALLCLASSES = 0x0000_0004;
-        private const uint DIGCF_DEVICEINTERFACE = 0x0000_0010;
-        private const uint SPDRP_HARDWAREID = 0x0000_0001;
-        private const uint SPDRP_COMPATIBLEIDS = 0x0000_0002;
-        private const uint SPDRP_SERVICE = 0x0000_0004;
-        private const uint CM_DRP_HARDWAREID = 0x0000_0002;
-        private const uint CM_DRP_SERVICE = 0x0000_0005;
-        private const uint DICS_FLAG_GLOBAL = 0x0000_0001;
-        private const uint DIREG_DEV = 0x0000_0001;
-        private const uint KEY_QUERY_VALUE = 0x0000_0001;
-        private const uint KEY_SET_VALUE = 0x0000_0002;
-        private const uint REG_SZ = 0x0000_0001;
-        private const uint REG_MULTI_SZ = 0x0000_0007;
-        private const uint DI_ENUMSINGLEINF = 0x0001_0000;
-        private const uint DI_QUIETINSTALL = 0x0080_0000;
-        private const uint DI_FLAGSEX_ALLOWEXCLUDEDDRVS = 0x0000_0800;
-        private const uint DIOD_INHERIT_CLASSDRVS = 0x0000_0002;
-        private const uint SPDIT_CLASSDRIVER = 0x0000_0001;
-        private const uint DIF_PROPERTYCHANGE = 0x0000_0012;
-        private const uint DICS_PROPCHANGE = 0x0000_0003;
-        private const uint CR_SUCCESS = 0x0000_0000;
-        private const uint CM_LOCATE_DEVNODE_NORMAL = 0x00000000;
+    }
+
+    /// <summary>
+    /// SetupAPI, CfgMgr32 and registry interop shared by the PnP backends that derive from it: the
+    /// technician one here and the customer USB engine (Customer/Evteza).
+    /// </summary>
+    internal abstract class SetupApi
+    {
+        internal const uint DIGCF_PRESENT = 0x0000_0002;
+        internal const uint DIGCF_ALLCLASSES = 0x0000_0004;
+        internal const uint DIGCF_DEVICEINTERFACE = 0x0000_0010;
+        internal const uint SPDRP_HARDWAREID = 0x0000_0001;
+        internal const uint SPDRP_COMPATIBLEIDS = 0x0000_0002;
+        internal const uint SPDRP_SERVICE = 0x0000_0004;
+        internal const uint CM_DRP_HARDWAREID = 0x0000_0002;
+        internal const uint CM_DRP_SERVICE = 0x0000_0005;
+        internal const uint DICS_FLAG_GLOBAL = 0x0000_0001;
+        internal const uint DIREG_DEV = 0x0000_0001;
+        internal const uint KEY_QUERY_VALUE = 0x0000_0001;
+        internal const uint KEY_SET_VALUE = 0x0000_0002;
+        internal const uint REG_SZ = 0x0000_0001;
+        internal const uint REG_MULTI_SZ = 0x0000_0007;
+        internal const uint DI_ENUMSINGLEINF = 0x0001_0000;
+        internal const uint DI_QUIETINSTALL = 0x0080_0000;
+        internal const uint DI_FLAGSEX_ALLOWEXCLUDEDDRVS = 0x0000_0800;
+        internal const uint DIOD_INHERIT_CLASSDRVS = 0x0000_0002;
+        internal const uint SPDIT_CLASSDRIVER = 0x0000_0001;
+        internal const uint DIF_PROPERTYCHANGE = 0x0000_0012;
+        internal const uint DICS_PROPCHANGE = 0x0000_0003;
+        internal const uint CR_SUCCESS = 0x0000_0000;
+        internal const uint CM_LOCATE_DEVNODE_NORMAL = 0x00000000;
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct SP_DEVINFO_DATA
+        internal struct SP_DEVINFO_DATA
         {
             /// <summary>
             /// cbSize must hold the managed size before any SetupAPI call. Create sets it, and the
@@ -70,7 +78,7 @@ public static partial class TechUsbPnp
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct SP_DEVICE_INTERFACE_DATA
+        internal struct SP_DEVICE_INTERFACE_DATA
         {
             public uint cbSize;
             public Guid InterfaceClassGuid;
@@ -84,7 +92,7 @@ public static partial class TechUsbPnp
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct SP_DEVINSTALL_PARAMS_W
+        internal struct SP_DEVINSTALL_PARAMS_W
         {
             public uint cbSize;
             public uint Flags;
@@ -109,7 +117,7 @@ public static partial class TechUsbPnp
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct SP_DRVINFO_DATA_V2_W
+        internal struct SP_DRVINFO_DATA_V2_W
         {
             public uint cbSize;
             public uint DriverType;
@@ -135,14 +143,14 @@ public static partial class TechUsbPnp
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct SP_CLASSINSTALL_HEADER
+        internal struct SP_CLASSINSTALL_HEADER
         {
             public uint cbSize;
             public uint InstallFunction;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct SP_PROPCHANGE_PARAMS
+        internal struct SP_PROPCHANGE_PARAMS
         {
             public SP_CLASSINSTALL_HEADER ClassInstallHeader;
             public uint StateChange;
@@ -154,7 +162,7 @@ public static partial class TechUsbPnp
         /// The nint class GUID overload allows IntPtr.Zero together with DIGCF_ALLCLASSES.
         /// </summary>
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern nint SetupDiGetClassDevsW(
+        internal static extern nint SetupDiGetClassDevsW(
             nint ClassGuid,
             string Enumerator,
             nint hwndParent,
@@ -165,19 +173,19 @@ public static partial class TechUsbPnp
         /// set to that device's interfaces.
         /// </summary>
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern nint SetupDiGetClassDevsW(
+        internal static extern nint SetupDiGetClassDevsW(
             ref Guid ClassGuid,
             string Enumerator,
             nint hwndParent,
             uint Flags);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern nint SetupDiCreateDeviceInfoList(
+        internal static extern nint SetupDiCreateDeviceInfoList(
             nint ClassGuid,
             nint hwndParent);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiOpenDeviceInfoW(
+        internal static extern bool SetupDiOpenDeviceInfoW(
             nint DeviceInfoSet,
             string DeviceInstanceId,
             nint hwndParent,
@@ -185,16 +193,16 @@ public static partial class TechUsbPnp
             ref SP_DEVINFO_DATA DeviceInfoData);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiDestroyDeviceInfoList(nint DeviceInfoSet);
+        internal static extern bool SetupDiDestroyDeviceInfoList(nint DeviceInfoSet);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiEnumDeviceInfo(
+        internal static extern bool SetupDiEnumDeviceInfo(
             nint DeviceInfoSet,
             uint MemberIndex,
             ref SP_DEVINFO_DATA DeviceInfoData);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiEnumDeviceInterfaces(
+        internal static extern bool SetupDiEnumDeviceInterfaces(
             nint DeviceInfoSet,
             nint DeviceInfoData,
             ref Guid InterfaceClassGuid,
@@ -202,7 +210,7 @@ public static partial class TechUsbPnp
             ref SP_DEVICE_INTERFACE_DATA DeviceInterfaceData);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiGetDeviceInstanceIdW(
+        internal static extern bool SetupDiGetDeviceInstanceIdW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             StringBuilder DeviceInstanceId,
@@ -210,7 +218,7 @@ public static partial class TechUsbPnp
             out uint RequiredSize);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiGetDeviceRegistryPropertyW(
+        internal static extern bool SetupDiGetDeviceRegistryPropertyW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             uint Property,
@@ -220,7 +228,7 @@ public static partial class TechUsbPnp
             out uint RequiredSize);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern nint SetupDiOpenDevRegKey(
+        internal static extern nint SetupDiOpenDevRegKey(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             uint Scope,
@@ -229,7 +237,7 @@ public static partial class TechUsbPnp
             uint samDesired);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern nint SetupDiCreateDevRegKeyW(
+        internal static extern nint SetupDiCreateDevRegKeyW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             uint Scope,
@@ -239,7 +247,7 @@ public static partial class TechUsbPnp
             string? InfSectionName);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiGetDeviceInstallParamsW(
+        internal static extern bool SetupDiGetDeviceInstallParamsW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             ref SP_DEVINSTALL_PARAMS_W DeviceInstallParams);
@@ -249,49 +257,49 @@ public static partial class TechUsbPnp
         /// and driver list instead of one device.
         /// </summary>
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiGetDeviceInstallParamsW(
+        internal static extern bool SetupDiGetDeviceInstallParamsW(
             nint DeviceInfoSet,
             nint DeviceInfoData,
             ref SP_DEVINSTALL_PARAMS_W DeviceInstallParams);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiSetDeviceInstallParamsW(
+        internal static extern bool SetupDiSetDeviceInstallParamsW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             ref SP_DEVINSTALL_PARAMS_W DeviceInstallParams);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiSetDeviceInstallParamsW(
+        internal static extern bool SetupDiSetDeviceInstallParamsW(
             nint DeviceInfoSet,
             nint DeviceInfoData,
             ref SP_DEVINSTALL_PARAMS_W DeviceInstallParams);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiBuildDriverInfoList(
+        internal static extern bool SetupDiBuildDriverInfoList(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             uint DriverType);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiBuildDriverInfoList(
+        internal static extern bool SetupDiBuildDriverInfoList(
             nint DeviceInfoSet,
             nint DeviceInfoData,
             uint DriverType);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiDestroyDriverInfoList(
+        internal static extern bool SetupDiDestroyDriverInfoList(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             uint DriverType);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiDestroyDriverInfoList(
+        internal static extern bool SetupDiDestroyDriverInfoList(
             nint DeviceInfoSet,
             nint DeviceInfoData,
             uint DriverType);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiEnumDriverInfoW(
+        internal static extern bool SetupDiEnumDriverInfoW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             uint DriverType,
@@ -299,27 +307,27 @@ public static partial class TechUsbPnp
             ref SP_DRVINFO_DATA_V2_W DriverInfoData);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiSetSelectedDriverW(
+        internal static extern bool SetupDiSetSelectedDriverW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             ref SP_DRVINFO_DATA_V2_W DriverInfoData);
 
         // La ruta de reinicio solo usa DIF_PROPERTYCHANGE.
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool SetupDiSetClassInstallParamsW(
+        internal static extern bool SetupDiSetClassInstallParamsW(
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
             ref SP_PROPCHANGE_PARAMS ClassInstallParams,
             int ClassInstallParamsSize);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiCallClassInstaller(
+        internal static extern bool SetupDiCallClassInstaller(
             uint InstallFunction,
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData);
 
         [DllImport("newdev.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool DiInstallDevice(
+        internal static extern bool DiInstallDevice(
             nint hwndParent,
             nint DeviceInfoSet,
             ref SP_DEVINFO_DATA DeviceInfoData,
@@ -328,28 +336,41 @@ public static partial class TechUsbPnp
             [MarshalAs(UnmanagedType.Bool)] out bool NeedReboot);
 
         /// <summary>
+        /// With a zero DriverInfoData the best driver in the store is installed, or the null driver
+        /// with DIIDFLAG_INSTALLNULLDRIVER.
+        /// </summary>
+        [DllImport("newdev.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        internal static extern bool DiInstallDevice(
+            nint hwndParent,
+            nint DeviceInfoSet,
+            ref SP_DEVINFO_DATA DeviceInfoData,
+            nint DriverInfoData,
+            uint Flags,
+            [MarshalAs(UnmanagedType.Bool)] out bool NeedReboot);
+
+        /// <summary>
         /// CfgMgr32 reports errors through the CONFIGRET return value, not through SetLastError.
         /// </summary>
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
-        private static extern uint CM_Locate_DevNodeW(
+        internal static extern uint CM_Locate_DevNodeW(
             out uint pdnDevInst,
             string pDeviceID,
             uint ulFlags);
         [DllImport("cfgmgr32.dll")]
-        private static extern uint CM_Get_Parent(out uint pdnDevInst, uint dnDevInst, uint ulFlags);
+        internal static extern uint CM_Get_Parent(out uint pdnDevInst, uint dnDevInst, uint ulFlags);
 
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
-        private static extern uint CM_Get_Device_IDW(uint dnDevInst, StringBuilder Buffer, int BufferLen, uint ulFlags);
+        internal static extern uint CM_Get_Device_IDW(uint dnDevInst, StringBuilder Buffer, int BufferLen, uint ulFlags);
 
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
-        private static extern uint CM_Get_DevNode_Registry_PropertyW(
+        internal static extern uint CM_Get_DevNode_Registry_PropertyW(
             uint dnDevInst, uint ulProperty, out uint pulRegDataType, byte[]? Buffer, ref uint pulLength, uint ulFlags);
 
         [DllImport("cfgmgr32.dll")]
-        private static extern uint CMP_WaitNoPendingInstallEvents(uint dwTimeout);
+        internal static extern uint CMP_WaitNoPendingInstallEvents(uint dwTimeout);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int RegQueryValueExW(
+        internal static extern int RegQueryValueExW(
             nint hKey,
             string lpValueName,
             nint lpReserved,
@@ -361,7 +382,7 @@ public static partial class TechUsbPnp
         /// The nint data overload is used with IntPtr.Zero to query only the size and type.
         /// </summary>
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int RegQueryValueExW(
+        internal static extern int RegQueryValueExW(
             nint hKey,
             string lpValueName,
             nint lpReserved,
@@ -370,7 +391,7 @@ public static partial class TechUsbPnp
             ref uint lpcbData);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int RegSetValueExW(
+        internal static extern int RegSetValueExW(
             nint hKey,
             string lpValueName,
             uint Reserved,
@@ -379,11 +400,14 @@ public static partial class TechUsbPnp
             uint cbData);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int RegDeleteValueW(nint hKey, string lpValueName);
+        internal static extern int RegDeleteValueW(nint hKey, string lpValueName);
 
         [DllImport("advapi32.dll")]
-        private static extern int RegCloseKey(nint hKey);
+        internal static extern int RegCloseKey(nint hKey);
+    }
 
+    private sealed partial class Win32TechUsbPnpBackend
+    {
         public IReadOnlyList<UsbDevNodeSnapshot> EnumeratePresentUsbNodes()
         {
             var nodes = new List<UsbDevNodeSnapshot>();

@@ -1898,7 +1898,7 @@ public sealed class TechnicianClient
     {
         var xf = _o.TransferFiles; if (xf is null) return null;
         var folder = Screen.ScreenShare.ReceiveFolder(s.Peer.Name, s.Peer.Id, _o.DownloadsFolder);
-        var link = new TransferLink(TransferSide.Tech, xf, _o.Clipboard, p => p.Purpose == TransferPurpose.File ? folder : null, null, null);
+        var link = new TransferLink(TransferSide.Technician, xf, _o.Clipboard, p => p.Purpose == TransferPurpose.ClipboardCopy ? folder : null, null, null);
         var who = Describe(s.Peer);
         link.Finished += r =>
         {

@@ -254,12 +254,12 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
                 var ports = fs.IsInvalid ? 0 : QueryHubPortCount(fs);
 
                 list.Add(new HubRecord(
-                    hubPath: devicePath,
-                    hubInstanceId: instanceId,
-                    hubDevInst: devInfoData.DevInst,
-                    parentDevInst: parent,
-                    rootHub: root,
-                    portCount: ports));
+                    HubPath: devicePath,
+                    InstanceId: instanceId,
+                    DevInst: devInfoData.DevInst,
+                    ParentDevInst: parent,
+                    IsRootHub: root,
+                    NumberOfPorts: ports));
             }
         }
         finally
@@ -433,18 +433,18 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
         info = new ConnectionInfoSnapshot(
             VendorId: BitConverter.ToUInt16(inBuf, 12),
             ProductId: BitConverter.ToUInt16(inBuf, 14),
-            DeviceBcd: BitConverter.ToUInt16(inBuf, 16),
+            BcdDevice: BitConverter.ToUInt16(inBuf, 16),
             DeviceClass: inBuf[8],
             DeviceSubClass: inBuf[9],
             DeviceProtocol: inBuf[10],
-            SerialStringIndex: inBuf[18],
-            UsbDevIsHub: inBuf[19],
+            IManufacturer: inBuf[18],
+            IProduct: inBuf[19],
             NumConfigurations: inBuf[21],
-            ActiveConfigValue: inBuf[22],
+            ConfigurationValue: inBuf[22],
             RawSpeed: inBuf[23],
-            Connected: inBuf[24] != 0,
-            LastDeviceAddress: BitConverter.ToUInt16(inBuf, 25),
-            ConnectionStatusCode: BitConverter.ToUInt32(inBuf, 31));
+            IsHub: inBuf[24] != 0,
+            DeviceAddress: BitConverter.ToUInt16(inBuf, 25),
+            ConnectionStatus: BitConverter.ToUInt32(inBuf, 31));
 
         return true;
     }

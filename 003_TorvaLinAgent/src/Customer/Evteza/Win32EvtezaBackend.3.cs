@@ -36,7 +36,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             ValidateVidPid(instanceId, expectedVid, expectedPid);
 
             // Los dispositivos fugaces tienen el ciclo más corto: hay que instalar rápido.
-            var expectedKind = UsbModes.Detect(expectedVid, expectedPid).Kind;
+            var expectedKind = UsbModes.Detect(expectedVid, expectedPid, null).Kind;
             fleeting = UsbModes.IsFleeting(expectedKind);
             service = UsbModes.IsService(expectedKind);
 
@@ -349,7 +349,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             }
             globalState = true;
 
-            if (!SetupDiOpenDeviceInfoW(hInstall, instanceId, IntPtr.Zero, DIODI_NO_ADD, ref devInstall))
+            if (!SetupDiOpenDeviceInfoW(hInstall, instanceId, IntPtr.Zero, DIOD_INHERIT_CLASSDRVS, ref devInstall))
             {
                 Diag.Note($"evteza: SetupDiOpenDeviceInfoW(install) err=0x{Marshal.GetLastWin32Error():X8} en {instanceId}");
                 return false;

@@ -112,6 +112,42 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
     }
 
     /// <summary>
+    /// Extended compat ID for a device that answers none: one 24-byte entry with compatible ID
+    /// "WINUSB" per ADB/Fastboot interface, in interface number order and at most 16, after the
+    /// 16-byte header. Empty when there is no such interface; cut to <paramref name="maxLength"/>
+    /// with the length field still giving the full size.
+    /// </summary>
+    internal static byte[] BuildMsOsAdbExtendedCompatIdDescriptor(IReadOnlyList<EvtezaInterfaceInfo> interfaces, ushort maxLength)
+    {
+        if (!HasAnyAdbOrFastbootInterface(interfaces))
+            return [];
+        // An empty header copied into the merge gives the same layout as a device reply with no
+        // entries, to which every ADB/Fastboot interface is then appended.
+        byte[] header = new byte[16];
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0, 4), 16);
+        BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(4, 2), 0x0100);
+        BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(6, 2), 0x0004);
+        byte[] full = MergeMsOsAdbExtendedCompatIdDescriptor(header, interfaces);
+        int count = Math.Min((int)maxLength, full.Length);
+        return count > 0 ? full[..count] : [];
+    }
+
+    /// <summary>
+    /// The MS OS 1.0 string descriptor at index 0xEE: bLength 18, type 3, "MSFT100" in UTF-16LE,
+    /// the vendor code and a zero pad byte. Cut to <paramref name="maxLength"/>.
+    /// </summary>
+    internal static byte[] BuildMsOsString0xEEDescriptor(ushort maxLength, byte vendorCode)
+    {
+        byte[] data = new byte[18];
+        data[0] = 18;
+        data[1] = 0x03;
+        Encoding.Unicode.GetBytes("MSFT100").CopyTo(data, 2);
+        data[16] = vendorCode;
+        int count = Math.Min((int)maxLength, data.Length);
+        return count > 0 ? data[..count] : [];
+    }
+
+    /// <summary>
     /// This uses the same interface test as IsAdbOrFastbootInterface and the merge: vendor class
     /// 0xFF, subclass 0x42, protocol 1 or 3. Keep the three in step.
     /// </summary>

@@ -218,7 +218,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
         /// 2) Si el dispositivo informa cfg=0 → <see cref="SessionHealth.Unconfigured"/>.
         /// 3) Si el dispositivo informa cfg=N, se adopta N; si <paramref name="hubConfiguration"/> es distinto de 0 y de N →
         ///    <see cref="SessionHealth.ConfigurationMismatch"/>.
-        /// 4) Si alguna tubería falla al hacer reset → <see cref="SessionHealth.PipesFailing"/>; si no, <see cref="SessionHealth.Ok"/>.
+        /// 4) Si alguna tubería falla al hacer reset → <see cref="SessionHealth.PipesFailing"/>; si no, <see cref="SessionHealth.Healthy"/>.
         /// </summary>
         public SessionHealth CheckHealth(byte hubConfiguration)
         {
@@ -251,7 +251,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
                     return SessionHealth.ConfigurationMismatch;
             }
 
-            return changedPipes.Count == 0 ? SessionHealth.Ok : SessionHealth.PipesFailing;
+            return changedPipes.Count == 0 ? SessionHealth.Healthy : SessionHealth.PipesFailing;
         }
 
         /// <summary>
@@ -307,6 +307,35 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
                     p.ShortPacketTerminate = null;
                 }
             }
+        }
+
+        /// <summary>
+        /// Closes the session once. In-flight transfers are aborted and given up to 2 s to
+        /// complete; then the WinUSB handles (associated ones before their root) and the device
+        /// files are released.
+        /// </summary>
+        public async ValueTask DisposeAsync()
+        {
+            if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
+            foreach (var p in _pipesByAddress.Values)
+            {
+                try { WinUsb_AbortPipe(p.InterfaceHandle, p.PipeId); }
+                catch { /* Best-effort. */ }
+            }
+            // A null OVERLAPPED cancels every request on the file, control transfers included.
+            foreach (var file in _deviceFiles)
+            {
+                try { CancelIoEx(file, IntPtr.Zero); }
+                catch { /* Best-effort. */ }
+            }
+            var waitStart = Environment.TickCount64;
+            while (Volatile.Read(ref _pendingIo) > 0 && Environment.TickCount64 - waitStart < 2000)
+                await Task.Delay(10).ConfigureAwait(false);
+            for (var i = _allIfaces.Count - 1; i >= 0; i--)
+                _allIfaces[i].Dispose();
+            foreach (var file in _deviceFiles)
+                file.Dispose();
+            Diag.Note($"evteza: sesión [{BusId}] cerrada");
         }
     }
 }

@@ -96,7 +96,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
         // to finish before the interface check.
         _ = CMP_WaitNoPendingInstallEvents(1800);
         // Importa que la interfaz vuelva con WinUSB.
-        var ready = TryWaitForWinUsbInterface(instanceId, guids, 3500, ct, promptOnBad: true);
+        var ready = TryWaitForWinUsbInterface(instanceId, guids, 3500, ct, allowTemporaryAbsence: true);
         // afterAddress is used only for the log. If the port was never known, it reads as 0.
         TryReadPortState(node?.HubPath, node?.HubPort ?? 0, out _, out var afterAddress);
         Diag.Note(ready

@@ -135,7 +135,7 @@ internal sealed class CustomerTransfers : IDisposable
         // Lo que llegó y no se pudo poner queda sólo en el diagnóstico.
         if (!a.Outgoing && !a.Applied) return;
         // Kinds that have no text key only produce the diagnostic line.
-        if (TransferTexts.ClipboardKey(a.Kind, remote: !a.Outgoing) is not { } key) return;
+        if (TransferTexts.ClipboardKey(a.Kind, incoming: !a.Outgoing) is not { } key) return;
         var now = Environment.TickCount64;
         lock (_gate)
         {
@@ -184,7 +184,7 @@ internal sealed class CustomerTransfers : IDisposable
                 ? TextStrings.T(key, "name", info.Title, "size", size)
                 : TextStrings.T(key + ".many", "count", r.FilesOk, "size", size));
         }
-        else if (r.Error is TransferError.Cancelled or TransferError.Paused or TransferError.PeerGone or TransferError.Timeout)
+        else if (r.Error is TransferError.Cancelled or TransferError.Stopped or TransferError.Timeout)
         {
             Say(LogKind.Info, TextStrings.T("a.file.cancelled"));
         }

@@ -48,7 +48,7 @@ internal sealed class ScreenOutQueue
         TransferFrame def = default;
         // Control frames from the transfer link go before bulk frames, and both only go once both
         // queues are empty.
-        if (tx is not null && (tx.TryTakeControl(ref def) || tx.TryTakeBulk(ref def)))
+        if (tx is not null && (tx.TryTakeControl(out def) || tx.TryTakeBulk(out def)))
         {
             next = new(def.Type, def.Payload);
             return true;

@@ -158,6 +158,48 @@ public sealed class ScreenShare : IDisposable
         }
     }
 
+    /// <summary>
+    /// La franja para el panel, por orden: lo que sale, lo que entra, lo que se prepara, lo pedido,
+    /// la oferta a la espera del técnico y el último aviso; sin nada de eso, oculta.
+    /// </summary>
+    public ShareView View
+    {
+        get
+        {
+            // Read outside our lock: the link takes its own.
+            var queued = _link?.QueuedOutgoing ?? 0;
+            lock (_gate)
+            {
+                if (_out is { } o)
+                {
+                    var text = TorvaLin.Shared.Text.T("t.screen.xfer.sending", "name", Display(o), "percent", _outPercent);
+                    if (queued > 0) text += " · " + TorvaLin.Shared.Text.T("t.screen.xfer.queued", "count", queued);
+                    if (_paused) text += " · " + TorvaLin.Shared.Text.T("t.screen.xfer.paused");
+                    return new ShareView(ShareViewKind.Sending, text, true);
+                }
+                if (_in is { } i)
+                {
+                    var text = TorvaLin.Shared.Text.T("t.screen.xfer.receiving", "name", Display(i), "percent", _inPercent);
+                    if (_paused) text += " · " + TorvaLin.Shared.Text.T("t.screen.xfer.paused");
+                    return new ShareView(ShareViewKind.Receiving, text, true);
+                }
+                if (_preparing is { } p)
+                    return new ShareView(ShareViewKind.Preparing, TorvaLin.Shared.Text.T("t.screen.xfer.preparing", "name", p));
+                if (_asking is not null)
+                    return new ShareView(ShareViewKind.Asking, TorvaLin.Shared.Text.T("t.screen.offer.asking"), true);
+                if (_offer is { } f)
+                {
+                    var size = TransferNames.Size(f.TotalBytes, TorvaLin.Shared.Text.Current);
+                    return new ShareView(ShareViewKind.WaitingApproval, f.TopLevelCount > 1
+                        ? TorvaLin.Shared.Text.T("t.screen.offer.many", "count", f.TopLevelCount, "size", size)
+                        : TorvaLin.Shared.Text.T("t.screen.offer.one", "name", f.Title, "size", size));
+                }
+                if (_notice is { } n) return new ShareView(ShareViewKind.Received, n(), false, _noticeFolder, _noticeSerial);
+                return ShareView.None;
+            }
+        }
+    }
+
     /* Teclado y texto: se encolan y salen en orden por la sesión de control. */
 
     public void KeyDown(ushort vk, ushort scan, bool extended, RemoteMods mods, bool printable)
@@ -189,8 +231,8 @@ public sealed class ScreenShare : IDisposable
     private bool PasteFiles(TransferLink link)
     {
         var decision = link.SyncClipboard();
-        if (decision.Skip == ClipSkip.NoteTooBig) ShowNotice(() => TorvaLin.Shared.Text.T("t.screen.clip.toobig"));
-        if (decision.Skip != ClipSkip.Accept && decision.Kind != ClipboardKind.Files) return false;
+        if (decision.Skip == ClipSkip.TooBig) ShowNotice(() => TorvaLin.Shared.Text.T("t.screen.clip.toobig"));
+        if (decision.Skip != ClipSkip.None && decision.Kind != ClipboardKind.Files) return false;
         // An empty or missing file list sends nothing and lets the key go through.
         var files = link.PreparePaste().Files;
         if (files is not { Count: > 0 }) return false;
@@ -212,7 +254,7 @@ public sealed class ScreenShare : IDisposable
         // turned on; any one missing refuses it.
         if (link is null || paths.Count == 0 || DropState != ShareDropState.Ready || !link.FilesOn) return false;
         // The paths are copied, so later changes to the caller's list do not reach the send.
-        StartSend(link, [.. paths], TransferPurpose.Files);
+        StartSend(link, [.. paths], TransferPurpose.Drop);
         return true;
     }
 
@@ -273,7 +315,7 @@ public sealed class ScreenShare : IDisposable
             Raise();
             return true;
         }
-        ShowError(TransferError.TransferMode, offer.Title);
+        ShowError(TransferError.NotAllowed, offer.Title);
         return false;
     }
 
@@ -422,7 +464,7 @@ public sealed class ScreenShare : IDisposable
             if (asked) _asking = null;
         }
         // Solo avisa si el técnico ya la había pedido.
-        if (asked && reason != TransferError.OK) ShowError(reason, title ?? ""); else Raise();
+        if (asked && reason != TransferError.None) ShowError(reason, title ?? ""); else Raise();
     }
 
     /// <summary>Pausa, reanudación y confirmación de pegado que llegan del cliente; el resto lo trae <see cref="OnFinished"/>.</summary>
@@ -465,7 +507,7 @@ public sealed class ScreenShare : IDisposable
     /// <summary>Avisa del fallo al panel; sin fallo no avisa.</summary>
     private void ShowError(TransferError error, string name)
     {
-        if (error == TransferError.OK) return;
+        if (error == TransferError.None) return;
         ShowNotice(() => ErrorText(error, name));
     }
 

@@ -1,0 +1,4 @@
+namespace TorvaLin.Shared;
+
+/// <summary>Idiomas del producto: español (por defecto) e inglés.</summary>
+public enum Lang { Es, En }

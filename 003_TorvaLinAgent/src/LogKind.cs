@@ -1,0 +1,4 @@
+namespace TorvaLin.Agent;
+
+/// <summary>Tone of a log or console line.</summary>
+public enum LogKind { Info, Warning, Error, Success }
