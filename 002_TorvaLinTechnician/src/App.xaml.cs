@@ -89,10 +89,10 @@ public partial class App : Application
             Shutdown();
             return;
         }
-        SelfUpdate.Cleanup(exe, removeExe: true);
+        SelfUpdate.Cleanup(exe, keepPending: false);
         // If we come back from updating, we remove the leftover in a few seconds.
         if (args.Contains("--actualizado"))
-            System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(8)).ContinueWith(_ => SelfUpdate.Cleanup(exe, removeExe: true));
+            System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(8)).ContinueWith(_ => SelfUpdate.Cleanup(exe, keepPending: false));
 
         // The registration is refreshed; a copy that is not installed offers
         // the installation, with the option to go on without installing.
@@ -155,6 +155,14 @@ public partial class App : Application
         // Safe to call twice, since the field is cleared after disposing.
         _single?.Dispose();
         _single = null;
+    }
+
+    // Starts the updated exe in place of this copy, which the caller then shuts down. The lock is
+    // let go first and the portable flag is passed on, as at startup.
+    public void StartUpdated(string exe)
+    {
+        ReleaseInstance();
+        SelfUpdate.Start(exe, !Installer.IsInstalledCopy && Environment.GetCommandLineArgs().Contains("--portable") ? new[] { "--portable" } : []);
     }
 
     public void ShowLogin(string? code, string? message, string? login)

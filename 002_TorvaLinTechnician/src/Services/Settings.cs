@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 
 namespace TorvaLin.Technician.Services;
@@ -21,8 +22,10 @@ public sealed class TechSettings
     /// <summary>Interface language ("es" / "en"), remembered between runs.</summary>
     public string Lang { get; set; } = "es";
 
-    /// <summary>VIDs of the brands this technician watches.</summary>
-    public List<string>? Watch { get; set; }
+    /// <summary>VIDs of the brands this technician watches; never null, even when an older file
+    /// stored null.</summary>
+    public List<string> Watch { get => _watch; set => _watch = value ?? []; }
+    private List<string> _watch = [];
 
     /// <summary>Last-seen version of the news announcements.</summary>
     public string? NewsSeen { get; set; }

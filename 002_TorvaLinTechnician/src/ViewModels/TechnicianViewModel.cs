@@ -120,7 +120,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
             // to come forward.
             if (AutoAccept)
             {
-                Log.Add(LogKind.Default, T("t.log.autoaccepted")); _client.Answer(req.Id, true);
+                Log.Add(LogKind.Info, T("t.log.autoaccepted")); _client.Answer(req.Id, true);
             }
             else AttentionRequested?.Invoke();
         });
@@ -145,24 +145,24 @@ public sealed partial class TechnicianViewModel : ObservableObject
             if (r is not null) { _client.Answer(r.Id, false, block: true); }
         }, () => _request is not null && !RequestAccepted);
         DisconnectCommand = new RelayCommand(() => { var id = _selectedId; if (id is not null) { _client.EndSession(id); } }, () => Mode == PanelMode.Session && _selectedId is not null);
-        CopyUsernameCommand = new RelayCommand(() => { Desktop.Copy(Username); Log.Add(LogKind.Default, T("t.log.copied", "user", Username)); });
+        CopyUsernameCommand = new RelayCommand(() => { Desktop.Copy(Username); Log.Add(LogKind.Info, T("t.log.copied", "user", Username)); });
         InstallDriverCommand = new AsyncCommand(InstallDriverAsync, () => !Installing && CanInstallDriver);
         OpenAccountCommand = new AsyncCommand(OpenAccountAsync);
         RenewCommand = OpenAccountCommand; // one listing, two places to find it
         ReconnectCommand = new RelayCommand(() =>
         {
-            Log.Add(LogKind.Default, T("t.log.reconnecting"));
+            Log.Add(LogKind.Info, T("t.log.reconnecting"));
             _client.RunAsync(_cts.Token);
         }, () => Stopped);
         CopyProfileCommand = new RelayCommand(() =>
         {
-            if (_client.ProfileUrl is { } url) { Desktop.Copy(url); Log.Add(LogKind.Default, T("t.log.profilecopied", "url", url)); }
+            if (_client.ProfileUrl is { } url) { Desktop.Copy(url); Log.Add(LogKind.Info, T("t.log.profilecopied", "url", url)); }
         });
         RestartCommand = new RelayCommand(() =>
         {
             if (Busy)
             {
-                Log.Add(LogKind.Warn, T("t.log.finishfirst"));
+                Log.Add(LogKind.Warning, T("t.log.finishfirst"));
                 return;
             }
             RestartRequested?.Invoke();
@@ -200,15 +200,15 @@ public sealed partial class TechnicianViewModel : ObservableObject
         _clock.Tick += (_, _) => Tick();
         CheckDriver();
         DiagCloud.Update(session.Username, null, null, null, null);
-        Log.Add(LogKind.Default, T("t.log.started", "user", session.Username));
-        AddConsole(LogKind.Default, T("t.con.welcome"));
+        Log.Add(LogKind.Info, T("t.log.started", "user", session.Username));
+        AddConsole(LogKind.Info, T("t.con.welcome"));
         if (!DriverInstalled && Unsupported is not null)
         {
             Log.Add(LogKind.Error, Unsupported);
         }
         else if (!DriverInstalled)
         {
-            Log.Add(LogKind.Warn, T("t.log.nomotor", "product", ComponentInstaller.ProductName));
+            Log.Add(LogKind.Warning, T("t.log.nomotor", "product", ComponentInstaller.ProductName));
         }
         Refresh();
     }
@@ -244,7 +244,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
 
     async Task OpenAccountAsync()
     {
-        Log.Add(LogKind.Default, T("t.account.opening"));
+        Log.Add(LogKind.Info, T("t.account.opening"));
         var (url, error) = await _client.AccountLinkAsync();
         if (url is not null)
         {
@@ -252,7 +252,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
         else
         {
-            Log.Add(LogKind.Warn, error!);
+            Log.Add(LogKind.Warning, error!);
         }
     }
 
@@ -287,7 +287,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
     {
         if (!_client.SendGuide(_selectedId, g))
         {
-            Log.Add(LogKind.Warn, T("t.guide.nosession"));
+            Log.Add(LogKind.Warning, T("t.guide.nosession"));
         }
     }
 
@@ -297,7 +297,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
 
     public string ScreenButtonText => T(_screenPhase switch
     {
-        ScreenPhase.Idle => _screenControl ? "t.screen.view.both" : "t.screen.view",
+        ScreenPhase.None => _screenControl ? "t.screen.view.both" : "t.screen.view",
         ScreenPhase.Asking => "t.screen.asking",
         _ => "t.screen.viewing", // requested or streaming — either way there is a window to return to
     });
@@ -314,7 +314,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
 
         // Already there: a second click must not ask again — that would start a second viewer over
         // the one painting — so it only brings the open window to the front.
-        if (_screenPhase is ScreenPhase.Requested or ScreenPhase.Viewing)
+        if (_screenPhase is ScreenPhase.Opening or ScreenPhase.Viewing)
         {
             if (_screens.TryGetValue(id, out var open))
             {
@@ -518,7 +518,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         // new language.
         Text.Set(next); // the WPF windows re-read it themselves
         _client.SetLanguage(next); // and the cloud is told too
-        Log.Add(LogKind.Default, T("common.lang.switched"));
+        Log.Add(LogKind.Info, T("common.lang.switched"));
     }
 
     void OnLanguageChanged()
@@ -903,7 +903,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
                 ? "[" + l.Time + "] " + l.Text
                 : l.Text));
         Desktop.Copy(text);
-        AddConsole(LogKind.Default, T("t.con.copied"));
+        AddConsole(LogKind.Info, T("t.con.copied"));
     }
 
     public string Username => "@" + (_client.Username ?? _session.Username);
@@ -990,7 +990,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
             // switch in the UI to the real value.
             if (value && !DriverInstalled)
             {
-                Log.Add(LogKind.Warn, IdleWarning);
+                Log.Add(LogKind.Warning, IdleWarning);
                 OnPropertyChanged(nameof(Accepting));
                 return;
             }
@@ -1024,7 +1024,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
             }
             _autoAccept = value;
             OnPropertyChanged(nameof(AutoAccept));
-            Log.Add(LogKind.Default, value ? T("t.log.autoaccept.on") : T("t.log.autoaccept.off"));
+            Log.Add(LogKind.Info, value ? T("t.log.autoaccept.on") : T("t.log.autoaccept.off"));
         }
     }
 
@@ -1043,7 +1043,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
         Storage.SaveSettings(_settings);
         _client.SetWatched(_settings.Watch);
-        Log.Add(LogKind.Default, T(now ? "t.log.watch.on" : "t.log.watch.off", "brand", b.Name));
+        Log.Add(LogKind.Info, T(now ? "t.log.watch.on" : "t.log.watch.off", "brand", b.Name));
         OnPropertyChanged(nameof(WatchText));
     }
 
@@ -1092,7 +1092,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         _updateTried = null; // it must be able to be looked for again
         OnPropertyChanged(nameof(StoppedText));
         OnPropertyChanged(nameof(CanReconnect));
-        Log.Add(LogKind.Warn, T("t.log.update.failedinstall"));
+        Log.Add(LogKind.Warning, T("t.log.update.failedinstall"));
         // Look again later instead of re-downloading a bad file right away (#117).
         _ = Task.Delay(TimeSpan.FromMinutes(30), _cts.Token).ContinueWith(_ => Desktop.Ui(Refresh), TaskScheduler.Default);
     }
@@ -1156,7 +1156,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         _downloadingUpdate = true;
         OnPropertyChanged(nameof(StoppedText));
         OnPropertyChanged(nameof(CanReconnect));
-        Log.Add(LogKind.Default, T("t.log.update.downloading", "version", u.Version));
+        Log.Add(LogKind.Info, T("t.log.update.downloading", "version", u.Version));
 
         try
         {
@@ -1202,7 +1202,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
             _downloadingUpdate = false;
             OnPropertyChanged(nameof(StoppedText));
             OnPropertyChanged(nameof(CanReconnect));
-            Log.Add(LogKind.Warn, T("t.log.update.failed"));
+            Log.Add(LogKind.Warning, T("t.log.update.failed"));
             // After five minutes the version may be tried again. The continuation runs on the
             // thread pool and only resets the marker, and the next Refresh or probe picks it up.
             // Cancelling _cts skips the reset.
@@ -1214,6 +1214,10 @@ public sealed partial class TechnicianViewModel : ObservableObject
     double _requestProgress;
 
     public string RequestName { get => _requestName; private set => Set(ref _requestName, value); }
+
+    /// <summary>True between the first click on Block and the confirming second one.</summary>
+    public bool BlockArmed => _blockArmedAt is not null;
+
     void Disarm()
     {
         if (_blockArmedAt is null)
@@ -1257,7 +1261,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
     public string LatencyText { get => _latencyText; private set => Set(ref _latencyText, value); }
     public string SignalTooltip { get => _signalTooltip; private set => Set(ref _signalTooltip, value); }
 
-    void UpdateSignal(Protocol.LinkSnapshot s)
+    void UpdateSignal(TorvaLin.Shared.Protocol.LinkSnapshot s)
     {
         SignalLevel = s.Level;
         SignalTone = s.Tone;
@@ -1366,7 +1370,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         if (_client.MustChangePassword && !_mustChangeSaid)
         {
             _mustChangeSaid = true;
-            Log.Add(LogKind.Warn, T("t.account.mustchange"));
+            Log.Add(LogKind.Warning, T("t.account.mustchange"));
         }
         OnPropertyChanged(nameof(ExpiryTone));
         OnPropertyChanged(nameof(ExpiringSoon));
@@ -1472,7 +1476,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
 
         CanViewScreen = session?.ScreenAllowed ?? false;
-        _screenPhase = session?.Screen ?? ScreenPhase.Idle;
+        _screenPhase = session?.Screen ?? ScreenPhase.None;
         _screenControl = session?.ScreenControlAllowed ?? false;
         OnPropertyChanged(nameof(ScreenButtonText));
         OnPropertyChanged(nameof(ScreenButtonTip));
@@ -1771,7 +1775,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
         if (!DriverInstalled)
         {
-            Log.Add(LogKind.Warn, T("t.log.motor.first"));
+            Log.Add(LogKind.Warning, T("t.log.motor.first"));
             return;
         }
         _client.Mount(id, row.BusId);
@@ -1818,7 +1822,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
             {
                 _client.SetAccepting(false);
             }
-            Log.Add(LogKind.Warn, T("t.log.motor.gone", "product", ComponentInstaller.ProductName));
+            Log.Add(LogKind.Warning, T("t.log.motor.gone", "product", ComponentInstaller.ProductName));
             OnPropertyChanged(nameof(Accepting));
             OnPropertyChanged(nameof(AutoAccept));
             Refresh();

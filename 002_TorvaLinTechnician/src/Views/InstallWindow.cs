@@ -36,6 +36,10 @@ public partial class InstallWindow : HudWindow
         DataContext = this;
         _uninstall = uninstall;
         VersionText.Text = "v" + BuildInfo.Version;
+        Title = Text.T("i.title");
+        Role = Text.T("i.role");
+        TitleTop.Text = "TORVALIN";
+        TitleBottom.Text = Text.T("i.brand2");
 
         if (uninstall)
         {
@@ -55,6 +59,9 @@ public partial class InstallWindow : HudWindow
             return;
         }
 
+        Kicker.Text = Text.T("i.kicker");
+        Panel.Header = Text.T("i.panel");
+        DesktopCheck.Content = Text.T("i.desktop");
         Intro.Text = Text.T("i.intro");
         _program = new InstallStep("01", Text.T("i.step.program"), Text.T("i.program.copy"));
         // The driver is checked up front: already installed, or not supported
@@ -81,8 +88,8 @@ public partial class InstallWindow : HudWindow
         {
             if (AppVersions.IsOlder(installed, BuildInfo.Version))
             {
-                PrimaryText.Text = Text.T("i.update", ("version", BuildInfo.Version));
-                Intro.Text = Text.T("i.update.intro", ("installed", installed));
+                PrimaryText.Text = Text.T("i.update", "version", BuildInfo.Version);
+                Intro.Text = Text.T("i.update.intro", "installed", installed);
             }
             else if (AppVersions.IsOlder(BuildInfo.Version, installed))
             {
@@ -91,7 +98,7 @@ public partial class InstallWindow : HudWindow
                 _openInstalled = true;
                 PrimaryText.Text = Text.T("i.open");
                 PrimaryIcon.Data = (Geometry)FindResource("I.Bolt");
-                Intro.Text = Text.T("i.newer.intro", ("installed", installed));
+                Intro.Text = Text.T("i.newer.intro", "installed", installed);
                 DesktopCheck.Visibility = Visibility.Collapsed;
             }
             else
@@ -156,7 +163,7 @@ public partial class InstallWindow : HudWindow
             // A row still working at the failure is shown as warn, so no light stays in progress.
             foreach (var s in Steps)
                 if (s.State == "working") s.State = "warn";
-            Show(Text.T("i.failed", ("error", ex.Message)), "error");
+            Show(Text.T("i.failed", "error", ex.Message), "error");
             _working = false;
             // After a failure everything is unlocked so the person can retry or skip.
             SecondaryButton.IsEnabled = DesktopCheck.IsEnabled = PrimaryButton.IsEnabled = true;

@@ -384,7 +384,7 @@ public partial class ScreenWindow : HudWindow
     }
 
     private void UpdateModeTip() => ModeButton.ToolTip = Text.T(
-        !_ended && _share.DropState != ShareDropState.Hidden ? "t.screen.share.tip" : "t.screen.mode.tip");
+        !_ended && _share.DropState != ShareDropState.Unavailable ? "t.screen.share.tip" : "t.screen.mode.tip");
 
     private void RenderShare()
     {
@@ -420,12 +420,12 @@ public partial class ScreenWindow : HudWindow
     {
         // A drag without files, or one after the end, shows nothing and is refused; a disabled
         // drop shows its hint but still refuses the copy.
-        ShareDropState state = _ended || !e.Data.GetDataPresent(DataFormats.FileDrop) ? ShareDropState.Hidden : _share.DropState;
-        e.Effects = state == ShareDropState.Armed ? DragDropEffects.Copy : DragDropEffects.None;
+        ShareDropState state = _ended || !e.Data.GetDataPresent(DataFormats.FileDrop) ? ShareDropState.Unavailable : _share.DropState;
+        e.Effects = state == ShareDropState.Ready ? DragDropEffects.Copy : DragDropEffects.None;
         e.Handled = true;
-        if (state == ShareDropState.Hidden) { DropBox.Visibility = Visibility.Collapsed; return; }
-        DropText.Text = Text.T(state == ShareDropState.Armed ? "t.screen.drop.hint" : "t.screen.drop.off");
-        DropBox.BorderBrush = DropText.Foreground = (Brush)FindResource(state == ShareDropState.Armed ? "B.Neon" : "B.TextDim");
+        if (state == ShareDropState.Unavailable) { DropBox.Visibility = Visibility.Collapsed; return; }
+        DropText.Text = Text.T(state == ShareDropState.Ready ? "t.screen.drop.hint" : "t.screen.drop.off");
+        DropBox.BorderBrush = DropText.Foreground = (Brush)FindResource(state == ShareDropState.Ready ? "B.Neon" : "B.TextDim");
         DropBox.Visibility = Visibility.Visible;
     }
     private void Picture_DragLeave(object sender, DragEventArgs e) => DropBox.Visibility = Visibility.Collapsed;
@@ -506,6 +506,13 @@ public partial class ScreenWindow : HudWindow
         // every 16 ms until nothing is pending, so the last position is not lost when the mouse
         // stops.
         if (_control.HasPendingMove && !_moveTimer.IsEnabled) _moveTimer.Start();
+    }
+
+    /// <summary>The nearest visual ancestor of type T, starting with the element itself.</summary>
+    private static T? FindParent<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d != null && d is not T) d = VisualTreeHelper.GetParent(d);
+        return d as T;
     }
 
     private static byte ButtonOf(MouseButton b) => b switch

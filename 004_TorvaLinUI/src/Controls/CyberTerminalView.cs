@@ -226,9 +226,9 @@ public sealed class CyberTerminalView : System.Windows.Controls.Control
                 Margin = new System.Windows.Thickness(6, 1, 0, 1),
                 LineHeight = 20.5,
             };
-            // Only Log and Success lines are split into key and value. Warning and Error lines
+            // Only Info and Success lines are split into key and value. Warning and Error lines
             // keep one colour for the whole text.
-            if ((line.Kind == TorvaLin.Agent.LogKind.Log || line.Kind == TorvaLin.Agent.LogKind.Success)
+            if ((line.Kind == TorvaLin.Agent.LogKind.Info || line.Kind == TorvaLin.Agent.LogKind.Success)
                 && TrySplitKeyValue(text, out var keyWithSep, out var val))
             {
                 pBlockOut.Inlines.Add(new System.Windows.Documents.Run(keyWithSep) { Foreground = KeyBrush });

@@ -370,6 +370,8 @@ public class HudPanel : ContentControl {
     public object? HeaderRight { get => GetValue(HeaderRightProperty); set => SetValue(HeaderRightProperty, value); }
     public Brush? Accent { get => (Brush?)GetValue(AccentProperty); set => SetValue(AccentProperty, value); }
     public Thickness HeaderSpacing { get => (Thickness)GetValue(HeaderSpacingProperty); set => SetValue(HeaderSpacingProperty, value); }
+
+    public HudPanel() => SetResourceReference(StyleProperty, typeof(HudPanel)); // estilo en generic.xaml
 }
 
 public static class Input {
