@@ -17,18 +17,6 @@ namespace TorvaLin.Tests.Agent;
 /// </summary>
 public class TechNetTests
 {
-    static readonly X509Certificate2 Cert = MakeCert();
-
-    static X509Certificate2 MakeCert()
-    {
-        using var key = RSA.Create(2048);
-        var req = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var c = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        return X509CertificateLoader.LoadPkcs12(c.Export(X509ContentType.Pfx), null);
-    }
-
-    static readonly string Pin = Convert.ToHexString(SHA256.HashData(Cert.RawData));
-
     /// <summary>A TLS peer that reads one request line, keeps it, and answers with <paramref name="reply"/>.</summary>
     static (ServerEndpoint Endpoint, TcpListener Listener, TaskCompletionSource<Msg> Request) Peer(Msg reply)
     {
@@ -47,7 +35,7 @@ public class TechNetTests
                     try
                     {
                         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-                        await ssl.AuthenticateAsServerAsync(Cert);
+                        await ssl.AuthenticateAsServerAsync(TestCert.Cert);
                         request.TrySetResult(await LineIO.ReadRawAsync(ssl, cts.Token));
                         await LineIO.WriteAsync(ssl, reply, cts.Token);
                         await ssl.ReadAsync(new byte[1], cts.Token);
@@ -56,7 +44,7 @@ public class TechNetTests
                 });
             }
         });
-        return (new ServerEndpoint("localhost", ((IPEndPoint)l.LocalEndpoint).Port, Pin), l, request);
+        return (new ServerEndpoint("localhost", ((IPEndPoint)l.LocalEndpoint).Port, TestCert.Pin), l, request);
     }
 
     [Fact]

@@ -11,16 +11,6 @@ namespace TorvaLin.Tests.Shared;
 
 public class NetTests
 {
-    static readonly X509Certificate2 Cert = MakeCert();
-
-    static X509Certificate2 MakeCert()
-    {
-        using var key = RSA.Create(2048);
-        var req = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var c = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        return X509CertificateLoader.LoadPkcs12(c.Export(X509ContentType.Pfx), null);
-    }
-
     /// <summary>Loopback TLS server with the test certificate that writes "ok" to each client.</summary>
     static (int Port, TcpListener Listener) TlsServer()
     {
@@ -37,7 +27,7 @@ public class NetTests
                     using var ssl = new SslStream(c.GetStream());
                     try
                     {
-                        await ssl.AuthenticateAsServerAsync(Cert);
+                        await ssl.AuthenticateAsServerAsync(TestCert.Cert);
                         await ssl.WriteAsync("ok"u8.ToArray());
                         await ssl.ReadAsync(new byte[1]);
                     }
@@ -65,7 +55,7 @@ public class NetTests
         var (port, listener) = TlsServer();
         using var _ = listener;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var pin = Convert.ToHexString(SHA256.HashData(Cert.RawData)).ToLowerInvariant();
+        var pin = TestCert.Pin.ToLowerInvariant();
         var good = new ServerEndpoint("localhost", port, pin) { Name = "NODO-02" };
         var bad = new ServerEndpoint("localhost", port, new string('0', 64));
 
