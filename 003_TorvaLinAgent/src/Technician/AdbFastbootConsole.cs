@@ -95,7 +95,9 @@ public sealed class AdbFastbootConsole : IDisposable
                 // The mounted device is the only one the tool may act on: it is named with -s.
                 var (status, serial) = await ResolveAsync(exe, plan.Tool, output, run.Token).ConfigureAwait(false);
                 if (status != ConsolePlanStatus.Ready) return Refuse(status, output);
-                args = ["-s", serial!, .. args.Where(a => a is not "-d" and not "-e")];
+                // Only the options before the command word pick a device; "logcat -d" keeps its -d.
+                var at = VerbIndex(plan.Tool, args);
+                args = ["-s", serial!, .. args.Where((a, i) => i >= at || a is not "-d" and not "-e")];
             }
 
             var verb = Verb(plan.Tool, args);

@@ -116,7 +116,8 @@ public static partial class TechUsbPnp
             };
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        // Pack 4: setupapi.h packs to 1 on 32-bit (1564 bytes, DriverVersion at 1556); x64 is unchanged (1568).
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
         internal struct SP_DRVINFO_DATA_V2_W
         {
             public uint cbSize;
