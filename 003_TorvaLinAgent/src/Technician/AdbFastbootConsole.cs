@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text;
 using TorvaLin.Shared;
 
@@ -46,6 +47,35 @@ public sealed class AdbFastbootConsole : IDisposable
         return Util.FindExecutable(file, Path.Combine(ToolsFolder, file));
     }
 
+    private const string PlatformToolsUrl = "https://dl.google.com/android/repository/platform-tools-latest-windows.zip";
+
+    /// <summary>
+    /// On Windows, fetches the official platform-tools once: the archive's platform-tools/ folder
+    /// becomes <see cref="ToolsFolder"/>. False when it could not be had.
+    /// </summary>
+    private static async Task<bool> DownloadToolsAsync(Action<LogKind, string> output, CancellationToken ct)
+    {
+        if (!OperatingSystem.IsWindows()) return false;
+        output(LogKind.Info, Text.T("t.con.downloading"));
+        var zip = Path.Combine(Path.GetTempPath(), $"platform-tools-{Guid.NewGuid():N}.zip");
+        try
+        {
+            using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) })
+            await using (var src = await http.GetStreamAsync(PlatformToolsUrl, ct).ConfigureAwait(false))
+            await using (var dst = File.Create(zip))
+                await src.CopyToAsync(dst, ct).ConfigureAwait(false);
+            ZipFile.ExtractToDirectory(zip, Path.GetDirectoryName(ToolsFolder)!, overwriteFiles: true);
+            output(LogKind.Success, Text.T("t.con.downloaded"));
+            return true;
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            Diag.Note($"platform-tools: no se pudo descargar ({e.GetType().Name}: {e.Message})");
+            return false;
+        }
+        finally { try { File.Delete(zip); } catch { } }
+    }
+
     /// <summary>Stops the command that is running, if any.</summary>
     public void CancelCurrent()
     {
@@ -83,6 +113,8 @@ public sealed class AdbFastbootConsole : IDisposable
         {
             output(LogKind.Info, "❯ " + plan.DisplayCommand);
             var exe = FindTool(plan.Tool);
+            if (exe is null && await DownloadToolsAsync(output, run.Token).ConfigureAwait(false))
+                exe = FindTool(plan.Tool);
             if (exe is null)
             {
                 output(LogKind.Error, Text.T("t.con.missing", "tool", ToolName(plan.Tool), "folder", ToolsFolder));
