@@ -157,8 +157,8 @@ public class CustomerUsbIpTests
 
         Assert.Equal(1, answered);
         lock (seen) Assert.Equal([2u], seen);   // the prefetched read never crossed the tunnel
-        Assert.Equal(52, toLocal.Value);
         windows.Dispose();
         await run.WaitAsync(cts.Token);
+        Assert.Equal(52, toLocal.Value);   // counted once the write is done, so read after the run ends
     }
 }
