@@ -20,31 +20,15 @@ public class TechNetTests
     /// <summary>A TLS peer that reads one request line, keeps it, and answers with <paramref name="reply"/>.</summary>
     static (ServerEndpoint Endpoint, TcpListener Listener, TaskCompletionSource<Msg> Request) Peer(Msg reply)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
         var request = new TaskCompletionSource<Msg>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _ = Task.Run(async () =>
+        var (port, l) = TestCert.Serve(async ssl =>
         {
-            while (true)
-            {
-                TcpClient c;
-                try { c = await l.AcceptTcpClientAsync(); } catch { return; }
-                _ = Task.Run(async () =>
-                {
-                    using var ssl = new SslStream(c.GetStream());
-                    try
-                    {
-                        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-                        await ssl.AuthenticateAsServerAsync(TestCert.Cert);
-                        request.TrySetResult(await LineIO.ReadRawAsync(ssl, cts.Token));
-                        await LineIO.WriteAsync(ssl, reply, cts.Token);
-                        await ssl.ReadAsync(new byte[1], cts.Token);
-                    }
-                    catch { }
-                });
-            }
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            request.TrySetResult(await LineIO.ReadRawAsync(ssl, cts.Token));
+            await LineIO.WriteAsync(ssl, reply, cts.Token);
+            await ssl.ReadAsync(new byte[1], cts.Token);
         });
-        return (new ServerEndpoint("localhost", ((IPEndPoint)l.LocalEndpoint).Port, TestCert.Pin), l, request);
+        return (new ServerEndpoint("localhost", port, TestCert.Pin), l, request);
     }
 
     [Fact]

@@ -12,31 +12,11 @@ namespace TorvaLin.Tests.Shared;
 public class NetTests
 {
     /// <summary>Loopback TLS server with the test certificate that writes "ok" to each client.</summary>
-    static (int Port, TcpListener Listener) TlsServer()
+    static (int Port, TcpListener Listener) TlsServer() => TestCert.Serve(async ssl =>
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                TcpClient c;
-                try { c = await l.AcceptTcpClientAsync(); } catch { return; }
-                _ = Task.Run(async () =>
-                {
-                    using var ssl = new SslStream(c.GetStream());
-                    try
-                    {
-                        await ssl.AuthenticateAsServerAsync(TestCert.Cert);
-                        await ssl.WriteAsync("ok"u8.ToArray());
-                        await ssl.ReadAsync(new byte[1]);
-                    }
-                    catch { }
-                });
-            }
-        });
-        return (((IPEndPoint)l.LocalEndpoint).Port, l);
-    }
+        await ssl.WriteAsync("ok"u8.ToArray());
+        await ssl.ReadAsync(new byte[1]);
+    });
 
     static async Task<(Stream A, Stream B)> TcpPair()
     {
