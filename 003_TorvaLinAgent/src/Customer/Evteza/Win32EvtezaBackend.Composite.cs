@@ -158,7 +158,6 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
     /// <summary>Installs usb.inf's composite driver (usbccgp) on the node.</summary>
     private static bool InstallInboxCompositeDriver(string instanceId)
     {
-        const uint DI_QUIETINSTALL = 0x00800000;
         var usbInf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", "usb.inf");
         var h = SetupDiCreateDeviceInfoList(IntPtr.Zero, IntPtr.Zero);
         if (h == InvalidHandleValue) return false;
