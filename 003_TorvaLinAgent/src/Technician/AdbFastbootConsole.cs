@@ -68,8 +68,9 @@ public sealed class AdbFastbootConsole : IDisposable
             output(LogKind.Success, Text.T("t.con.downloaded"));
             return true;
         }
-        catch (Exception e) when (e is not OperationCanceledException)
+        catch (Exception e) when (!ct.IsCancellationRequested)
         {
+            // HttpClient's own time limit surfaces as a cancellation too: that is a failed download.
             Diag.Note($"platform-tools: no se pudo descargar ({e.GetType().Name}: {e.Message})");
             return false;
         }
@@ -111,7 +112,7 @@ public sealed class AdbFastbootConsole : IDisposable
         }
         try
         {
-            output(LogKind.Info, "❯ " + plan.DisplayCommand);
+            output(LogKind.Info, "$ " + plan.DisplayCommand);
             var exe = FindTool(plan.Tool);
             if (exe is null && await DownloadToolsAsync(output, run.Token).ConfigureAwait(false))
                 exe = FindTool(plan.Tool);
@@ -125,7 +126,8 @@ public sealed class AdbFastbootConsole : IDisposable
             if (resolve)
             {
                 // The mounted device is the only one the tool may act on: it is named with -s.
-                var (status, serial) = await ResolveAsync(exe, plan.Tool, output, run.Token).ConfigureAwait(false);
+                await TechUsbPnp.EnsureReadyBeforeConsoleCommandAsync(run.Token).ConfigureAwait(false);
+                var (status, serial) = await ResolveAsync(exe, plan.Tool, target!, output, run.Token).ConfigureAwait(false);
                 if (status != ConsolePlanStatus.Ready) return Refuse(status, output);
                 // Only the options before the command word pick a device; "logcat -d" keeps its -d.
                 var at = VerbIndex(plan.Tool, args);
@@ -156,6 +158,12 @@ public sealed class AdbFastbootConsole : IDisposable
             else if (r.ExitCode != 0) output(LogKind.Error, Text.T("t.con.exitcode", "code", r.ExitCode));
             else Report(plan, verb, args, lines, output);
             return new ConsoleRunResult(ConsolePlanStatus.Ready, r.ExitCode, r.TimedOut, r.Cancelled);
+        }
+        catch (OperationCanceledException) when (run.IsCancellationRequested)
+        {
+            // Stopped while the tools were fetched or the device was made ready.
+            output(LogKind.Warning, Text.T("t.con.cancelled"));
+            return new ConsoleRunResult(ConsolePlanStatus.Ready, -1, false, true);
         }
         finally
         {
@@ -213,7 +221,7 @@ public sealed class AdbFastbootConsole : IDisposable
             var values = names.Select(n => props.GetValueOrDefault(n)?.Trim()).Where(v => !string.IsNullOrEmpty(v)).Distinct().ToList();
             if (values.Count == 0) continue;
             any = true;
-            output(LogKind.Success, $"{Text.T(key)}: {string.Join(" / ", values)}");
+            output(LogKind.Success, $"{Text.T(key)} : {string.Join(" / ", values)}");
         }
         if (!any) output(LogKind.Warning, Text.T("t.con.info.empty"));
     }
@@ -303,11 +311,11 @@ public sealed class AdbFastbootConsole : IDisposable
         VerbIndex(tool, args) is var i and >= 0 ? args[i] : null;
 
     /// <summary>
-    /// The one device listed by "adb devices" / "fastboot devices": none or several and the command
-    /// does not run. An ADB server that does not start stops it too.
+    /// The customer's device among those listed by "adb devices" / "fastboot devices": none or
+    /// several and the command does not run. An ADB server that does not start stops it too.
     /// </summary>
     private static async Task<(ConsolePlanStatus, string?)> ResolveAsync(string exe, ConsoleTool tool,
-        Action<LogKind, string> output, CancellationToken ct)
+        ConsoleTargetHint target, Action<LogKind, string> output, CancellationToken ct)
     {
         var lines = new List<string>();
         var r = await ExecAsync(exe, ["devices"], TimeSpan.FromSeconds(30), ct, l => { lock (lines) lines.Add(l); }).ConfigureAwait(false);
@@ -320,12 +328,32 @@ public sealed class AdbFastbootConsole : IDisposable
         var devices = lines.Select(l => l.Split('\t', StringSplitOptions.TrimEntries))
             .Where(p => p.Length >= 2 && p[0].Length > 0 && !p[0].StartsWith('*') && !p[0].StartsWith("List ", StringComparison.Ordinal))
             .ToList();
-        if (devices.Count == 0) return (ConsolePlanStatus.NoTarget, null);
-        if (devices.Count > 1) return (ConsolePlanStatus.AmbiguousTarget, null);
-        var state = devices[0][1];
+        var (status, serial) = PickDevice(tool, devices.Select(d => d[0]).ToList(), target, TechUsbPnp.GetVirtualUsbTargets());
+        if (status != ConsolePlanStatus.Ready) return (status, null);
+        var state = devices.First(d => d[0] == serial)[1];
         if (state == "unauthorized") output(LogKind.Warning, Text.T("t.con.adb.unauthorized"));
         else if (state == "sideload") output(LogKind.Info, Text.T("t.con.sideload.hint"));
-        return (ConsolePlanStatus.Ready, devices[0][0]);
+        return (ConsolePlanStatus.Ready, serial);
+    }
+
+    /// <summary>
+    /// The listed serial that is the serial of the USB/IP-mounted device with the hint's VID and PID
+    /// and the tool's interface; none or several and the command does not run.
+    /// </summary>
+    internal static (ConsolePlanStatus Status, string? Serial) PickDevice(ConsoleTool tool, IReadOnlyList<string> listed,
+        ConsoleTargetHint target, IReadOnlyList<TechUsbPnp.VirtualUsbTarget> mounted)
+    {
+        var matches = listed.Where(s => mounted.Any(m =>
+            string.Equals(m.Serial, s, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(m.Vid, target.Vid, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(m.Pid, target.Pid, StringComparison.OrdinalIgnoreCase)
+            && (tool == ConsoleTool.Fastboot ? m.HasFastboot : m.HasAdb))).ToList();
+        return matches.Count switch
+        {
+            0 => (ConsolePlanStatus.NoTarget, null),
+            1 => (ConsolePlanStatus.Ready, matches[0]),
+            _ => (ConsolePlanStatus.AmbiguousTarget, null),
+        };
     }
 
     private readonly record struct Exec(int ExitCode, bool TimedOut, bool Cancelled, string? StartError);

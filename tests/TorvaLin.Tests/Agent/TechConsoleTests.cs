@@ -23,6 +23,8 @@ public class TechConsoleTests
         // The leading word picks the tool, whatever the prompt says.
         var (fb, fbLines) = await Run("fastboot --version", ConsoleTool.Adb);
         Assert.True(fb.Ok, string.Join('\n', fbLines));
+        // The terminal draws a "$ " line as the typed command.
+        Assert.Equal("$ fastboot --version", fbLines[0].Text);
         Assert.Contains(fbLines, l => l.Text.StartsWith("fastboot version", StringComparison.Ordinal));
 
         var (adb, adbLines) = await Run("version", ConsoleTool.Adb);
@@ -44,5 +46,20 @@ public class TechConsoleTests
         Assert.False(r.Ok);
         Assert.Equal(LogKind.Warning, lines[^1].Kind);
         Assert.DoesNotContain(lines, l => l.Text.Contains("Rebooting", StringComparison.OrdinalIgnoreCase));
+    }
+
+    [Theory]
+    // Listed serials; mounted devices as serial/vid/pid and their interfaces (a = adb, f = fastboot).
+    [InlineData("MINE OWN", "mine:18d1:4ee7:a", ConsolePlanStatus.Ready, "MINE")]
+    [InlineData("OWN", "mine:18d1:4ee7:a", ConsolePlanStatus.NoTarget, null)]
+    [InlineData("MINE OTHER", "mine:18D1:4EE7:a other:18d1:4ee7:a", ConsolePlanStatus.AmbiguousTarget, null)]
+    [InlineData("MINE", "mine:18d1:4ee7:f", ConsolePlanStatus.NoTarget, null)]
+    [InlineData("MINE", "mine:18d1:4ee0:a", ConsolePlanStatus.NoTarget, null)]
+    public void OnlyTheMountedDeviceOfTheHintIsPicked(string listed, string mounted, ConsolePlanStatus status, string? serial)
+    {
+        var targets = mounted.Split(' ').Select(m => m.Split(':'))
+            .Select(m => new TechUsbPnp.VirtualUsbTarget(m[1], m[2], m[0], m[3] == "a", m[3] == "f")).ToList();
+        var r = AdbFastbootConsole.PickDevice(ConsoleTool.Adb, listed.Split(' '), new ConsoleTargetHint("18d1", "4ee7", "1-1"), targets);
+        Assert.Equal((status, serial), r);
     }
 }
