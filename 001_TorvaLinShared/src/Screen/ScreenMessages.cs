@@ -18,15 +18,6 @@ public readonly record struct ScreenAck(uint Seq, uint CapMs, ushort DecodeMs)
         BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(8), DecodeMs);
         return b;
     }
-
-    public static bool TryParse(ReadOnlySpan<byte> p, out ScreenAck a)
-    {
-        a = default;
-        if (p.Length < Size) return false;
-        a = new ScreenAck(BinaryPrimitives.ReadUInt32BigEndian(p), BinaryPrimitives.ReadUInt32BigEndian(p[4..]),
-            BinaryPrimitives.ReadUInt16BigEndian(p[8..]));
-        return true;
-    }
 }
 
 /// <summary>
@@ -37,19 +28,6 @@ public readonly record struct ScreenAck(uint Seq, uint CapMs, ushort DecodeMs)
 public readonly record struct ScreenHello(ushort SrcW, ushort SrcH, ushort EncW, ushort EncH, byte Flags, byte Monitor, byte Monitors)
 {
     public const int Size = 11;
-
-    public byte[] ToBytes()
-    {
-        var b = new byte[Size];
-        BinaryPrimitives.WriteUInt16BigEndian(b, SrcW);
-        BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(2), SrcH);
-        BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(4), EncW);
-        BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(6), EncH);
-        b[8] = Flags;
-        b[9] = Monitor;
-        b[10] = Monitors;
-        return b;
-    }
 
     public static bool TryParse(ReadOnlySpan<byte> p, out ScreenHello h)
     {
@@ -77,13 +55,5 @@ public readonly record struct ScreenSet(byte Monitor, ushort MaxW, ushort MaxH, 
         BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(3), MaxH);
         b[5] = Paused ? (byte)1 : (byte)0;
         return b;
-    }
-
-    public static bool TryParse(ReadOnlySpan<byte> p, out ScreenSet s)
-    {
-        s = default;
-        if (p.Length < Size) return false;
-        s = new ScreenSet(p[0], BinaryPrimitives.ReadUInt16BigEndian(p[1..]), BinaryPrimitives.ReadUInt16BigEndian(p[3..]), p[5] != 0);
-        return true;
     }
 }

@@ -90,12 +90,6 @@ public static class ScreenWire
     // Maintenance request (148): 1 on, 0 off. Its state (17) is one byte, 0 meaning off.
     public static byte[] MaintenanceToBytes(bool on) => [on ? (byte)1 : (byte)0];
 
-    public static bool TryParseMaintenance(ReadOnlySpan<byte> p, out bool on)
-    {
-        on = p.Length >= 1 && p[0] != 0;
-        return p.Length >= 1;
-    }
-
     public static bool TryParseMaintenanceState(ReadOnlySpan<byte> p, out byte state)
     {
         state = p.Length >= 1 ? p[0] : (byte)0;
@@ -105,22 +99,8 @@ public static class ScreenWire
     // Action (137): the action code.
     public static byte[] ActionToBytes(byte action) => [action];
 
-    public static bool TryParseAction(ReadOnlySpan<byte> p, out byte action)
-    {
-        action = p.Length >= 1 ? p[0] : (byte)0;
-        return p.Length >= 1;
-    }
-
     // Text (134): UTF-8.
     public static byte[] TextToBytes(string text) => Encoding.UTF8.GetBytes(text);
-
-    public static bool TryParseText(ReadOnlySpan<byte> p, out string text)
-    {
-        text = "";
-        try { text = Strict.GetString(p); }
-        catch (ArgumentException) { return false; }
-        return text.Length > 0;
-    }
 
     // Mouse (132): [0] Kind, [1] Button, [2..3] X, [4..5] Y, [6..7] Delta, BE.
     public static byte[] ToBytes(in MouseInput m)
@@ -134,15 +114,6 @@ public static class ScreenWire
         return b;
     }
 
-    public static bool TryParseMouse(ReadOnlySpan<byte> p, out MouseInput m)
-    {
-        m = default;
-        if (p.Length < 8) return false;
-        m = new MouseInput(p[0], p[1], BinaryPrimitives.ReadUInt16BigEndian(p[2..]),
-            BinaryPrimitives.ReadUInt16BigEndian(p[4..]), BinaryPrimitives.ReadInt16BigEndian(p[6..]));
-        return true;
-    }
-
     // Key (133): [0] 1 down + 2 extended, [1..2] Vk, [3..4] Scan, BE.
     public static byte[] ToBytes(in KeyInput k)
     {
@@ -152,15 +123,4 @@ public static class ScreenWire
         BinaryPrimitives.WriteUInt16BigEndian(b.AsSpan(3), k.Scan);
         return b;
     }
-
-    public static bool TryParseKey(ReadOnlySpan<byte> p, out KeyInput k)
-    {
-        k = default;
-        if (p.Length < 5) return false;
-        k = new KeyInput((p[0] & 1) != 0, (p[0] & 2) != 0,
-            BinaryPrimitives.ReadUInt16BigEndian(p[1..]), BinaryPrimitives.ReadUInt16BigEndian(p[3..]));
-        return true;
-    }
-
-    private static readonly UTF8Encoding Strict = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 }

@@ -307,6 +307,19 @@ public static partial class TechUsbPnp
             uint MemberIndex,
             ref SP_DRVINFO_DATA_V2_W DriverInfoData);
 
+        /// <summary>
+        /// DriverInfoDetailData points at an SP_DRVINFO_DETAIL_DATA_W buffer; with IntPtr.Zero and a
+        /// size of 0 the call fails with ERROR_INSUFFICIENT_BUFFER and only fills RequiredSize.
+        /// </summary>
+        [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        internal static extern bool SetupDiGetDriverInfoDetailW(
+            nint DeviceInfoSet,
+            ref SP_DEVINFO_DATA DeviceInfoData,
+            ref SP_DRVINFO_DATA_V2_W DriverInfoData,
+            nint DriverInfoDetailData,
+            uint DriverInfoDetailDataSize,
+            out uint RequiredSize);
+
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern bool SetupDiSetSelectedDriverW(
             nint DeviceInfoSet,

@@ -105,9 +105,9 @@ public class TechRulesTests
 
         var sent = new List<(byte Type, byte[] Payload)>();
         while (queue.TryTake(out var item)) sent.Add(item);
-        var mouse = sent.Where(m => m.Type == 132).Select(m => { ScreenWire.TryParseMouse(m.Payload, out var x); return x; }).ToList();
-        Assert.Equal([(MouseInput.Move, 1), (MouseInput.Move, 3), (MouseInput.Down, 3), (MouseInput.Up, 0)],
-            mouse.Select(m => (m.Kind, (int)m.X)).ToList());
+        // Mouse (132): [0] Kind, [2..3] X big-endian.
+        var mouse = sent.Where(m => m.Type == 132).Select(m => (m.Payload[0], m.Payload[2] << 8 | m.Payload[3])).ToList();
+        Assert.Equal([(MouseInput.Move, 1), (MouseInput.Move, 3), (MouseInput.Down, 3), (MouseInput.Up, 0)], mouse);
         Assert.Equal(135, sent[^1].Type);
     }
 }

@@ -155,7 +155,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
         return true;
     }
 
-    /// <summary>Installs usb.inf's composite driver (usbccgp) on the node.</summary>
+    /// <summary>Installs usb.inf's composite driver (usbccgp, hardware ID USB\COMPOSITE) on the node.</summary>
     private static bool InstallInboxCompositeDriver(string instanceId)
     {
         var usbInf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", "usb.inf");
@@ -183,7 +183,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             {
                 var driver = SP_DRVINFO_DATA_V2_W.Create();
                 if (!SetupDiEnumDriverInfoW(h, ref data, SPDIT_CLASSDRIVER, i, ref driver)) return false;
-                if (!driver.Description.Contains("Composite", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(GetDriverHardwareId(h, ref data, ref driver), @"USB\COMPOSITE", StringComparison.OrdinalIgnoreCase)) continue;
                 SetupDiSetSelectedDriverW(h, ref data, ref driver);
                 if (DiInstallDevice(IntPtr.Zero, h, ref data, ref driver, 0, out _)) return true;
                 Diag.Note($"evteza: DiInstallDevice('{driver.Description}') err=0x{Marshal.GetLastWin32Error():X8} en {instanceId}");
@@ -195,6 +195,33 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             if (listBuilt)
                 SetupDiDestroyDriverInfoList(h, ref data, SPDIT_CLASSDRIVER);
             SetupDiDestroyDeviceInfoList(h);
+        }
+    }
+
+    /// <summary>
+    /// The driver's hardware ID, the first string of SP_DRVINFO_DETAIL_DATA_W.HardwareID ("" when its
+    /// INF line names none); null when the detail cannot be read.
+    /// </summary>
+    private static string? GetDriverHardwareId(IntPtr h, ref SP_DEVINFO_DATA data, ref SP_DRVINFO_DATA_V2_W driver)
+    {
+        // cbSize is sizeof(SP_DRVINFO_DETAIL_DATA_W) and HardwareID follows the fixed fields:
+        // setupapi.h packs to 8 on x64 (0x630, HardwareID at 0x628) and to 1 on 32-bit (0x622, at 0x620).
+        var cbSize = IntPtr.Size == 8 ? 0x630 : 0x622;
+        var hardwareIdOffset = IntPtr.Size == 8 ? 0x628 : 0x620;
+        if (SetupDiGetDriverInfoDetailW(h, ref data, ref driver, IntPtr.Zero, 0, out var required)
+            || Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
+            return null;
+        var size = Math.Max((int)required, cbSize);
+        var buf = Marshal.AllocHGlobal(size);
+        try
+        {
+            Marshal.WriteInt32(buf, 0, cbSize);
+            if (!SetupDiGetDriverInfoDetailW(h, ref data, ref driver, buf, (uint)size, out _)) return null;
+            return Marshal.PtrToStringUni(buf + hardwareIdOffset);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buf);
         }
     }
 

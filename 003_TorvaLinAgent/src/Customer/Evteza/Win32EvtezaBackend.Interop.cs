@@ -23,6 +23,7 @@ internal sealed partial class Win32EvtezaBackend : TechUsbPnp.SetupApi, IEvtezaB
     private const uint IOCTL_USB_GET_NODE_CONNECTION_INFORMATION_EX_V2 = 0x0022_045C; // 279
 
     private const int ERROR_GEN_FAILURE = 31;
+    private const int ERROR_INSUFFICIENT_BUFFER = 122;
     private const int ERROR_OPERATION_ABORTED = 995;
     private const int ERROR_IO_PENDING = 997;
     private const int ERROR_DEVICE_NOT_CONNECTED = 1167;
