@@ -87,7 +87,6 @@ public partial class LoginWindow : HudWindow
         UserLabel.Text = Text.T("t.login.user");
         Input.SetPlaceholder(LoginBox, Text.T("t.login.user.ph"));
         PasswordLabel.Text = Text.T("t.login.password");
-        Input.SetPlaceholder(PasswordBox, Text.T("t.login.password.ph"));
         Input.SetPlaceholder(PasswordText, Text.T("t.login.password.ph"));
         RememberCheck.Content = Text.T("t.login.remember");
         AutoCheck.Content = Text.T("t.login.auto");

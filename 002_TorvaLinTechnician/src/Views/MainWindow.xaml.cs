@@ -25,6 +25,7 @@ public partial class MainWindow : HudWindow
     private Task? _shutdown;
     private string? _restartExe;
     private IReadOnlyList<NewsRelease> _news = [];
+    private bool _newsShown;
 
     public MainWindow(SessionCache session, Hwid hwid)
     {
@@ -55,6 +56,8 @@ public partial class MainWindow : HudWindow
         _vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName is nameof(TechnicianViewModel.BlockArmed) or null) LabelBlock();
+            // The panel turns idle only after the relay's welcome: the loaded news waits for that.
+            ShowNews();
         };
         _vm.Chat.Lines.CollectionChanged += (_, _) =>
             Dispatcher.InvokeAsync(ChatScroll.ScrollToEnd, DispatcherPriority.Background);
@@ -276,10 +279,16 @@ public partial class MainWindow : HudWindow
     private async Task ShowNewsAsync()
     {
         var releases = await NewsFeed.LoadAsync(NewsAudience.Technician);
-        var pending = News.Pending(NewsAudience.Technician, BuildInfo.Version, _vm.NewsSeen, releases);
+        _news = News.Pending(NewsAudience.Technician, BuildInfo.Version, _vm.NewsSeen, releases);
+        ShowNews();
+    }
+
+    /// <summary>Shows the loaded news once, as soon as the panel can take it.</summary>
+    private void ShowNews()
+    {
         // Never over a request, a session or a pending restart.
-        if (pending.Count == 0 || !_vm.CanShowNews) return;
-        _news = pending;
+        if (_newsShown || _news.Count == 0 || !_vm.CanShowNews) return;
+        _newsShown = true;
         RenderNews();
         NewsBox.Visibility = Visibility.Visible;
     }

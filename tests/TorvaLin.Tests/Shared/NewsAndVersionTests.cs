@@ -53,5 +53,7 @@ public class NewsAndVersionTests
         Assert.Equal("1.11+2", News.SeenAfter(pending, "1.10"));
         Assert.Empty(News.Pending(NewsAudience.Technician, "1.11", "1.11+2", all));
         Assert.Equal("1.11+3", News.SeenAfter([Rel("1.9")], "1.11+3"));
+        // A first run of this build announces the built-in 1.15 note.
+        Assert.Contains("1.15", News.Pending(NewsAudience.Technician, BuildInfo.Version, null).Select(r => r.Version));
     }
 }
