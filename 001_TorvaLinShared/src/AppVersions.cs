@@ -15,7 +15,7 @@ public static class AppVersions
         var plus = text.IndexOf('+');
         if (plus >= 0) text = text[..plus];
         var parts = text.Split('.');
-        if (parts.Length is < 1 or > 3) return new Version(0, 0, 0);
+        if (parts.Length > 3) return new Version(0, 0, 0);
         var n = new int[3];
         for (int i = 0; i < parts.Length; i++)
             if (!int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out n[i]))

@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace TorvaLin.Tests;
 
-/// <summary>The tests' own self-signed certificate, its SHA-256 pin, and loopback TLS peers that use it.</summary>
+/// <summary>The tests' own self-signed certificate, its SHA-256 pin, and loopback peers (TLS with it, or plain TCP).</summary>
 static class TestCert
 {
     public static readonly X509Certificate2 Cert = Make();
@@ -44,5 +44,17 @@ static class TestCert
             }
         });
         return (((IPEndPoint)l.LocalEndpoint).Port, l);
+    }
+
+    /// <summary>Both ends of one loopback TCP connection.</summary>
+    public static async Task<(NetworkStream A, NetworkStream B)> TcpPair()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var a = new TcpClient();
+        await a.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
+        var b = await l.AcceptTcpClientAsync();
+        l.Stop();
+        return (a.GetStream(), b.GetStream());
     }
 }

@@ -37,16 +37,12 @@ public static class Tls
             await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, ct).ConfigureAwait(false);
             return ssl;
         }
-        catch (AuthenticationException) when (mismatch)
+        catch (Exception e)
         {
             Pipe.Close(ssl);
             tcp.Dispose();
-            throw new ServerIdentityException($"el certificado de {host}:{port} no es el esperado");
-        }
-        catch
-        {
-            Pipe.Close(ssl);
-            tcp.Dispose();
+            if (mismatch && e is AuthenticationException)
+                throw new ServerIdentityException($"el certificado de {host}:{port} no es el esperado");
             throw;
         }
     }

@@ -17,15 +17,7 @@ public sealed record TransferManifest(uint Id, TransferPurpose Purpose, IReadOnl
     public const int MaxSize = 1024 * 1024;
     private const int HeaderSize = 7, EntryHeaderSize = 10;
 
-    public long TotalBytes
-    {
-        get
-        {
-            long total = 0;
-            foreach (var f in Files) total += f.Size;
-            return total;
-        }
-    }
+    public long TotalBytes => Files.Sum(f => f.Size);
 
     /// <summary>Throws InvalidOperationException when the list does not fit in one manifest.</summary>
     public byte[] ToBytes()

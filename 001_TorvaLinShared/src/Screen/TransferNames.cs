@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 
 namespace TorvaLin.Shared.Screen;
@@ -87,7 +86,7 @@ public static class TransferNames
     /// <summary>A short size in the language's number format: "230 B", "12 KB", "320 MB", "1.4 GB".</summary>
     public static string Size(long bytes, Lang lang)
     {
-        var culture = CultureInfo.GetCultureInfo(lang == Lang.Es ? Text.CultureForEs : Text.CultureForEn);
+        var culture = Text.Culture(lang);
         return bytes >= 1024L * 1024 * 1024 ? string.Format(culture, "{0:0.0} GB", bytes / (1024d * 1024 * 1024))
             : bytes >= 1024L * 1024 ? string.Format(culture, "{0:0} MB", bytes / (1024d * 1024))
             : bytes >= 1024 ? string.Format(culture, "{0:0} KB", bytes / 1024d)

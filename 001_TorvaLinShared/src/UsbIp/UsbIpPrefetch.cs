@@ -34,7 +34,7 @@ public static class UsbIpPrefetch
         var rec = new byte[14];
         foreach (var e in entries)
         {
-            if (count == ushort.MaxValue || e.Data.Length > ushort.MaxValue || ms.Length + rec.Length + e.Data.Length > MaxBytes) break;
+            if (ms.Length + rec.Length + e.Data.Length > MaxBytes) break;
             e.Setup.AsSpan(0, 8).CopyTo(rec);
             BinaryPrimitives.WriteInt32BigEndian(rec.AsSpan(8), e.Status);
             BinaryPrimitives.WriteUInt16BigEndian(rec.AsSpan(12), (ushort)e.Data.Length);
@@ -81,9 +81,7 @@ public static class UsbIpPrefetch
     /// </summary>
     public static byte[]? Answer(ReadOnlySpan<byte> head, IReadOnlyDictionary<ulong, Entry> cache)
     {
-        if (head.Length < 48 || cache.Count == 0) return null;
-        if (BinaryPrimitives.ReadUInt32BigEndian(head) != CmdSubmit ||
-            BinaryPrimitives.ReadUInt32BigEndian(head[12..]) != 1 ||
+        if (BinaryPrimitives.ReadUInt32BigEndian(head[12..]) != 1 ||
             BinaryPrimitives.ReadUInt32BigEndian(head[16..]) != 0) return null;
         var setup = head.Slice(40, 8);
         if (!cache.TryGetValue(Key(setup), out var e)) return null;
@@ -114,7 +112,6 @@ public static class UsbIpPrefetch
     /// </summary>
     public static async Task<byte[]> FetchAsync(Stream local, byte[] udev, CancellationToken ct, bool turbo)
     {
-        UsbIpProto.ParseUdev(udev); // throws on a short record
         const int at = UsbIpProto.PathSize + UsbIpProto.BusIdSize;
         uint devId = (BinaryPrimitives.ReadUInt32BigEndian(udev.AsSpan(at)) << 16) |
                      (BinaryPrimitives.ReadUInt32BigEndian(udev.AsSpan(at + 4)) & 0xFFFF);

@@ -254,7 +254,7 @@ public sealed class AdbFastbootConsole : IDisposable
     /// Reads the command: its tool, its arguments and whether it may run. The second value says that
     /// the device it acts on must be looked up (no -s given, a mounted device to use).
     /// </summary>
-    internal static (ConsoleCommandPlan Plan, bool Resolve) Plan(string command, ConsoleTool tool, bool hasTarget)
+    private static (ConsoleCommandPlan Plan, bool Resolve) Plan(string command, ConsoleTool tool, bool hasTarget)
     {
         var args = Split(command);
         ConsoleCommandPlan Make(ConsolePlanStatus s, bool info = false) =>
@@ -399,7 +399,7 @@ public sealed class AdbFastbootConsole : IDisposable
     }
 
     /// <summary>Splits a command line into arguments; double quotes group, as typed in a terminal.</summary>
-    internal static List<string> Split(string command)
+    private static List<string> Split(string command)
     {
         var args = new List<string>();
         var cur = new StringBuilder();

@@ -6,26 +6,13 @@ using TorvaLin.Agent.Customer;
 using TorvaLin.Shared;
 using TorvaLin.Shared.Net;
 using TorvaLin.Shared.UsbIp;
+using TorvaLin.Tests.Shared;
 using Xunit;
 
 namespace TorvaLin.Tests.Agent;
 
 public class CustomerUsbIpTests
 {
-    static async Task<(NetworkStream A, NetworkStream B)> PairAsync()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        try
-        {
-            var c = new TcpClient();
-            var accept = l.AcceptTcpClientAsync();
-            await c.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
-            return (c.GetStream(), (await accept).GetStream());
-        }
-        finally { l.Stop(); }
-    }
-
     static int PortOf(IUsbIpHost host) => int.Parse(host.Address.Split(':')[1]);
 
     static async Task<NetworkStream> ConnectAsync(IUsbIpHost host)
@@ -33,19 +20,6 @@ public class CustomerUsbIpTests
         var c = new TcpClient();
         await c.ConnectAsync(IPAddress.Loopback, PortOf(host));
         return c.GetStream();
-    }
-
-    static byte[] Submit(uint seq, int ep, int length, byte[] setup)
-    {
-        var h = new byte[48];
-        BinaryPrimitives.WriteUInt32BigEndian(h, 1);
-        BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(4), seq);
-        BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(12), 1);
-        BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(16), (uint)ep);
-        BinaryPrimitives.WriteInt32BigEndian(h.AsSpan(24), length);
-        BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(32), 0xFFFFFFFF);
-        setup.CopyTo(h, 40);
-        return h;
     }
 
     [Fact]
@@ -77,7 +51,7 @@ public class CustomerUsbIpTests
 
         async Task<(OpHeader Reply, Stream Client, Task<string?> Served)> ImportAsync(string busId)
         {
-            var (client, served) = await PairAsync();
+            var (client, served) = await TestCert.TcpPair();
             var serve = UsbIpFilter.ServeAsync(served, await ConnectAsync(host), granted, allowed);
             await client.WriteAsync(UsbIpProto.ImportRequest(busId), cts.Token);
             return (await OpHeader.ReadAsync(client, cts.Token), client, serve);
@@ -131,10 +105,10 @@ public class CustomerUsbIpTests
             catch { /* the tunnel closed */ }
         }
 
-        var (techEnd, customerEnd) = await PairAsync();
+        var (techEnd, customerEnd) = await TestCert.TcpPair();
         using var customer = new MuxTunnel(customerEnd, DeviceAsync);
         using var tech = new MuxTunnel(techEnd);
-        var (windows, local) = await PairAsync();
+        var (windows, local) = await TestCert.TcpPair();
 
         byte[] getDevice = [0x80, 6, 0, 1, 0, 0, 18, 0];
         var descriptor = Enumerable.Range(1, 18).Select(i => (byte)i).ToArray();
@@ -145,12 +119,12 @@ public class CustomerUsbIpTests
         var run = UsbIpForwarder.RunAsync(local, await tech.OpenStreamAsync(cts.Token), cache,
             toLocal: toLocal, answered: () => Interlocked.Increment(ref answered));
 
-        await windows.WriteAsync(Submit(1, 0, 18, getDevice), cts.Token);
+        await windows.WriteAsync(UsbIpTests.Submit(1, getDevice), cts.Token);
         var ret = await Pipe.ReadExactAsync(windows, 48 + 18, cts.Token);
         Assert.Equal(1u, BinaryPrimitives.ReadUInt32BigEndian(ret.AsSpan(4)));
         Assert.Equal(descriptor, ret[48..]);
 
-        await windows.WriteAsync(Submit(2, 1, 4, new byte[8]), cts.Token);
+        await windows.WriteAsync(UsbIpTests.Submit(2, new byte[8], ep: 1, length: 4), cts.Token);
         ret = await Pipe.ReadExactAsync(windows, 48 + 4, cts.Token);
         Assert.Equal((3u, 2u), (BinaryPrimitives.ReadUInt32BigEndian(ret), BinaryPrimitives.ReadUInt32BigEndian(ret.AsSpan(4))));
         Assert.Equal(new byte[] { 0xAB, 0xAB, 0xAB, 0xAB }, ret[48..]);

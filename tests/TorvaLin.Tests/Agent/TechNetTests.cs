@@ -1,8 +1,4 @@
-using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using TorvaLin.Agent;
 using TorvaLin.Agent.Technician;
 using TorvaLin.Shared.Net;

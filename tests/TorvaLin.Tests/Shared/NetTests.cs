@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using TorvaLin.Shared.Net;
 using TorvaLin.Shared.Protocol;
 using Xunit;
@@ -17,17 +15,6 @@ public class NetTests
         await ssl.WriteAsync("ok"u8.ToArray());
         await ssl.ReadAsync(new byte[1]);
     });
-
-    static async Task<(Stream A, Stream B)> TcpPair()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var a = new TcpClient();
-        await a.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
-        var b = await l.AcceptTcpClientAsync();
-        l.Stop();
-        return (a.GetStream(), b.GetStream());
-    }
 
     [Fact]
     public async Task TlsAcceptsOnlyThePinnedCertificate()
@@ -57,8 +44,8 @@ public class NetTests
     [Fact]
     public async Task SpliceCopiesCountsTapsAndEndsBothSides()
     {
-        var (a, a2) = await TcpPair();
-        var (b, b2) = await TcpPair();
+        var (a, a2) = await TestCert.TcpPair();
+        var (b, b2) = await TestCert.TcpPair();
         ByteCounter up = new(), down = new();
         var seen = 0;
         var splice = Pipe.SpliceAsync(a2, b, up, down, d => Interlocked.Add(ref seen, d.Length), null);
@@ -79,7 +66,7 @@ public class NetTests
     [Fact]
     public async Task ControlConnectionExchangesLinesAndAnswersPings()
     {
-        var (a, b) = await TcpPair();
+        var (a, b) = await TestCert.TcpPair();
         using var left = new ControlConnection(a, "left");
         using var right = new ControlConnection(b, "right");
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));

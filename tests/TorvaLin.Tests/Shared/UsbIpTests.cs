@@ -23,14 +23,16 @@ public class UsbIpTests
         return u;
     }
 
-    static byte[] Submit(uint seq, byte[] setup, bool input = true, int ep = 0)
+    /// <summary>An IN CMD_SUBMIT header; its length is the setup's wLength unless given.</summary>
+    internal static byte[] Submit(uint seq, byte[] setup, int ep = 0, int? length = null)
     {
         var h = new byte[48];
         BinaryPrimitives.WriteUInt32BigEndian(h, 1);
         BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(4), seq);
-        BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(12), input ? 1u : 0u);
+        BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(12), 1);
         BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(16), (uint)ep);
-        BinaryPrimitives.WriteInt32BigEndian(h.AsSpan(24), setup[6] | setup[7] << 8);
+        BinaryPrimitives.WriteInt32BigEndian(h.AsSpan(24), length ?? setup[6] | setup[7] << 8);
+        BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(32), 0xFFFFFFFF);
         setup.CopyTo(h, 40);
         return h;
     }

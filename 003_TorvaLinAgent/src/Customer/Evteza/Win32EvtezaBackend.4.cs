@@ -121,10 +121,9 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
     {
         if (!HasAnyAdbOrFastbootInterface(interfaces))
             return [];
-        // An empty header copied into the merge gives the same layout as a device reply with no
-        // entries, to which every ADB/Fastboot interface is then appended.
+        // A header with only version and index (the merge writes length and count) gives the same
+        // layout as a device reply with no entries, to which every ADB/Fastboot interface is appended.
         byte[] header = new byte[16];
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0, 4), 16);
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(4, 2), 0x0100);
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(6, 2), 0x0004);
         byte[] full = MergeMsOsAdbExtendedCompatIdDescriptor(header, interfaces);
