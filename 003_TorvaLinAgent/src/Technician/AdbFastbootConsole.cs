@@ -161,7 +161,7 @@ public sealed class AdbFastbootConsole : IDisposable
         }
         catch (OperationCanceledException) when (run.IsCancellationRequested)
         {
-            // Stopped while the tools were fetched or the device was made ready.
+            // Stopped while the tools were fetched or the device was made ready or looked up.
             output(LogKind.Warning, Text.T("t.con.cancelled"));
             return new ConsoleRunResult(ConsolePlanStatus.Ready, -1, false, true);
         }
@@ -319,7 +319,7 @@ public sealed class AdbFastbootConsole : IDisposable
     {
         var lines = new List<string>();
         var r = await ExecAsync(exe, ["devices"], TimeSpan.FromSeconds(30), ct, l => { lock (lines) lines.Add(l); }).ConfigureAwait(false);
-        if (r.Cancelled) return (ConsolePlanStatus.NoTarget, null);
+        ct.ThrowIfCancellationRequested();
         if (tool == ConsoleTool.Adb && (r.StartError is not null || r.ExitCode != 0
             || lines.Any(l => l.Contains("daemon", StringComparison.OrdinalIgnoreCase) && l.Contains("fail", StringComparison.OrdinalIgnoreCase))))
             return (ConsolePlanStatus.DaemonFailed, null);
