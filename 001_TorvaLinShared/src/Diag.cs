@@ -163,7 +163,7 @@ public static class Diag
                     // Carriage returns and newlines become spaces so each entry stays on exactly
                     // one line.
                     var text = e.Text.Replace('\r', ' ').Replace('\n', ' ');
-                    writer.Write($"{e.When:HH:mm:ss.fff} [{e.Kind}] {text}\n");
+                    try { writer.Write($"{e.When:HH:mm:ss.fff} [{e.Kind}] {text}\n"); } catch { Close(ref writer); }
                 }
                 if (writer is not null)
                 {
