@@ -36,6 +36,7 @@ public sealed partial class TransferLink : IDisposable
     private bool _viewerActive;
     private bool _paused;
     private bool _peerPaused;
+    private bool _pauseSent;
     private volatile bool _disposed;
 
     private uint _offerId;
@@ -474,7 +475,7 @@ public sealed partial class TransferLink : IDisposable
             _pendingOffer = null;
             _held = null;
             _mask = _peerCan = 0;
-            _enableSent = _peerPaused = false;
+            _enableSent = _peerPaused = _pauseSent = false;
         }
         _clip.Enabled = false;
         if (hadOffer) _clip.Forget(ClipboardKind.Files);
@@ -501,10 +502,13 @@ public sealed partial class TransferLink : IDisposable
                 if (_paused == value) return;
                 _paused = value;
                 theirs = _peerPaused;
-                // Only the customer announces its pause, and only while files are enabled. Code 1
-                // means paused and code 2 means resumed.
-                if (_side == TransferSide.Customer && (_mask & 2) != 0)
+                // Only the customer announces its pause, and only while files are enabled; a resume
+                // after an announced pause is always announced. Code 1 means paused and code 2 means resumed.
+                if (_side == TransferSide.Customer && ((_mask & 2) != 0 || (!value && _pauseSent)))
+                {
                     Push(NoticeFrame(value ? (byte)1 : (byte)2, 0));
+                    _pauseSent = value;
+                }
             }
             // The sender stays paused if either side paused it.
             _sender.Paused = value || theirs;
@@ -618,7 +622,10 @@ public sealed partial class TransferLink : IDisposable
             // When files are enabled again while this side is paused, the pause is announced
             // again.
             if ((mask & 2) != 0 && (before & 2) == 0 && _paused)
+            {
                 Push(NoticeFrame(1, 0));
+                _pauseSent = true;
+            }
         }
         _clip.Enabled = mask != 0;
         if ((mask & 2) == 0) WithdrawOffer();
