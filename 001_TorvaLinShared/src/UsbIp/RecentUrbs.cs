@@ -13,10 +13,17 @@ sealed class RecentUrbs(int capacity = 1024) {
 
   public void Add(uint seq, bool input) {
     lock (_gate) {
-      // A repeated seq keeps its first direction and is not queued twice, so the queue never holds
-      // more entries than the map.
+      // A repeated seq keeps its first direction and is not queued twice, so each pending entry is
+      // queued only once; completed seqs are dropped from the queue before anything is evicted.
       if (!_map.TryAdd(seq, input)) return; // duplicate seq — ignore
       _order.Enqueue(seq);
+      if (_order.Count > capacity) {
+        int n = _order.Count;
+        for (int i = 0; i < n; i++) {
+          uint s = _order.Dequeue();
+          if (_map.ContainsKey(s)) _order.Enqueue(s);
+        }
+      }
       while (_order.Count > capacity) _map.Remove(_order.Dequeue());
     }
   }
