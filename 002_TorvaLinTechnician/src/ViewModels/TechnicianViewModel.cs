@@ -1087,14 +1087,17 @@ public sealed partial class TechnicianViewModel : ObservableObject
     public void UpdateFailed()
     {
         UpdateReady = false;
-        // Clearing the marker allows the same version to be downloaded again. The refresh queued
-        // thirty minutes later is what lets Refresh try it again.
-        _updateTried = null; // it must be able to be looked for again
+        // The marker is cleared thirty minutes later, together with the queued refresh, which is
+        // what lets Refresh download the same version again.
         OnPropertyChanged(nameof(StoppedText));
         OnPropertyChanged(nameof(CanReconnect));
         Log.Add(LogKind.Warning, T("t.log.update.failedinstall"));
         // Look again later instead of re-downloading a bad file right away (#117).
-        _ = Task.Delay(TimeSpan.FromMinutes(30), _cts.Token).ContinueWith(_ => Desktop.Ui(Refresh), TaskScheduler.Default);
+        _ = Task.Delay(TimeSpan.FromMinutes(30), _cts.Token).ContinueWith(_ => Desktop.Ui(() =>
+        {
+            _updateTried = null; // it must be able to be looked for again
+            Refresh();
+        }), TaskScheduler.Default);
     }
 
     /// <summary>Poll for an update every five minutes while idle.</summary>
