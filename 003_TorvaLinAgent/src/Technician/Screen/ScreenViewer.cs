@@ -103,9 +103,8 @@ public sealed class ScreenViewer : IDisposable
         // Out-of-range monitors become MonitorAll, and sizes are clamped to 0..65535. For example,
         // monitor -1 is sent as 255, and maxW 70000 is sent as 65535.
         var v = new ScreenSet(monitor is >= 0 and <= 254 ? (byte)monitor : MonitorAll, (ushort)Math.Clamp(maxW, 0, ushort.MaxValue), (ushort)Math.Clamp(maxH, 0, ushort.MaxValue), paused);
-        // The copy kept for reconnection always carries MonitorAll (255), whatever monitor was
-        // just requested. Only the message sent now names the chosen monitor.
-        lock (_gate) _viewport = v with { Monitor = MonitorAll };
+        // The copy kept for reconnection carries the last monitor named; -1 keeps the one stored.
+        lock (_gate) _viewport = v.Monitor == MonitorAll && _viewport is { } kept ? v with { Monitor = kept.Monitor } : v;
         Enqueue(ReqViewport, v.ToBytes());
     }
 
