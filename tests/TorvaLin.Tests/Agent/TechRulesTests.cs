@@ -88,6 +88,21 @@ public class TechRulesTests
     }
 
     [Fact]
+    public async Task ReconnectAsksForTheMonitorLastChosen()
+    {
+        using var viewer = new ScreenViewer(null!, null!);
+        viewer.SetViewport(1, 800, 600, false);
+        viewer.SetViewport(-1, 1000, 700, false);   // a resize afterwards keeps the monitor
+        var (a, b) = await TestCert.TcpPair();
+        var run = viewer.RunAsync(a, default);
+        var (type, payload) = (await ScreenWire.ReadAsync(b, default))!.Value;
+        Assert.Equal(131, type);
+        Assert.Equal(new ScreenSet(1, 1000, 700, false).ToBytes(), payload);
+        b.Dispose();
+        await run;
+    }
+
+    [Fact]
     public void ControlMergesMovesAndReleasesEverythingWhenItStops()
     {
         using var viewer = new ScreenViewer(null!, null!);

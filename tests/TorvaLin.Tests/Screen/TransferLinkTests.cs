@@ -73,6 +73,20 @@ public sealed class TransferLinkTests : IDisposable
     }
 
     [Fact]
+    public void ResumeWhileFilesAreOffStillFreesTheTechniciansSender()
+    {
+        _cust.Paused = true;
+        Pump();
+        Assert.True(_tech.PeerPaused);
+        _tech.SetWanted(1);
+        Pump();
+        _cust.Paused = false;
+        _tech.SetWanted(3);
+        Pump();
+        Assert.False(_tech.PeerPaused);
+    }
+
+    [Fact]
     public void UnsafeNameIsRefusedAndCancelDropsThePartialFile()
     {
         var bad = new TransferManifest(TransferIds.Make(TransferSide.Technician, 77), TransferPurpose.Drop,

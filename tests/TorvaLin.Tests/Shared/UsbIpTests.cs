@@ -61,6 +61,21 @@ public class UsbIpTests
     }
 
     [Fact]
+    public void RetiredUrbOutlivesManyAnsweredOnes()
+    {
+        var retired = new RecentUrbs(4);
+        retired.Add(1, true);
+        for (uint seq = 2; seq < 10; seq++)
+        {
+            retired.Add(seq, false);
+            Assert.True(retired.TryRemove(seq, out _));
+        }
+        // Only one URB is still waiting, so its late reply is still matched, with its direction.
+        Assert.True(retired.TryRemove(1, out var input));
+        Assert.True(input);
+    }
+
+    [Fact]
     public void PrefetchRoundTripsAndAnswersOnlyWhatItCovers()
     {
         var config = new byte[32]; config[2] = 32;
