@@ -261,7 +261,7 @@ public static partial class UsbIpForwarder
         bool isSelectConfig = bmRequestType == 0x00 && bRequest == 0x09;
         // This combination is also treated as a reset of every endpoint, just like a configuration
         // or interface change.
-        bool isProbeConfigDesc = bmRequestType == 0x23 && bRequest == 0x03 && wValue == 4;
+        bool isPortReset = bmRequestType == 0x23 && bRequest == 0x03 && wValue == 4;
 
         // primero actualiza la topologia: SELECT_CONFIGURATION fija la
         // configuracion con sus tallas para el itinerario Turbo
@@ -279,7 +279,7 @@ public static partial class UsbIpForwarder
         }
 
         // cualquiera de estas peticiones reinicia todos los endpoints Turbo
-        if (isSelectConfig || isSetInterface || isProbeConfigDesc)
+        if (isSelectConfig || isSetInterface || isPortReset)
         {
             for (int ep = 1; ep <= 15; ep++)
             {
@@ -500,7 +500,7 @@ public static partial class UsbIpForwarder
         var trace = link.Trace;
         var head = new byte[48];
         // respuestas para Windows generadas al repartir los empujes
-        var abortedReplies = new List<byte[]>(4);
+        var readyReplies = new List<byte[]>(4);
         while (true)
         {
             if (!await ReadAllAsync(remote, head).ConfigureAwait(false)) return;
@@ -513,7 +513,7 @@ public static partial class UsbIpForwarder
                 int status = BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(20));
                 int actualLength = BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(24));
                 int maxPacket = BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(28));
-                uint payloadSerial = BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(36));
+                uint pushEpoch = BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(36));
                 bool validRange = ep >= 1 && ep <= 15;
                 if (!validRange || actualLength < 0 || actualLength > MaxTurboPush)
                 {
@@ -528,13 +528,13 @@ public static partial class UsbIpForwarder
 
                 // A push shorter than the packet size closes the read; a zero packet size counts
                 // as 1.
-                bool shortNotOk = actualLength < Math.Max(1, maxPacket);
+                bool isShort = actualLength < Math.Max(1, maxPacket);
 
-                abortedReplies.Clear();
-                byte[]? actReply = null;
+                readyReplies.Clear();
+                byte[]? grant = null;
                 List<LocalInWaiter>? failed = null;
                 bool overran = false;
-                var turboOut = turboEps[ep];
+                var state = turboEps[ep];
                 // un -ENODEV puede pasar el endpoint a modo normal: se serializa con el reenvio
                 bool noDev = status == ErrnoNoDev;
                 if (noDev)
@@ -544,34 +544,34 @@ public static partial class UsbIpForwarder
                 }
                 try
                 {
-                    lock (turboOut.Sync)
+                    lock (state.Sync)
                     {
                         // The budget is decremented even for rejected pushes. Going more than 64
                         // over the credit ends the session.
-                        if (--turboOut.PushBudget < -TurboBudgetSlack)
+                        if (--state.PushBudget < -TurboBudgetSlack)
                         {
                             overran = true;
                         }
-                        else if (!turboOut.NoTurbo)
+                        else if (!state.NoTurbo)
                         {
                             // A push from an epoch other than the current or previous one is
                             // dropped without changing the state.
-                            bool currentEpoch = turboOut.Started && payloadSerial == turboOut.Epoch;
-                            bool pastEpoch = turboOut.PrevEpoch != 0 && payloadSerial == turboOut.PrevEpoch;
+                            bool currentEpoch = state.Started && pushEpoch == state.Epoch;
+                            bool pastEpoch = state.PrevEpoch != 0 && pushEpoch == state.PrevEpoch;
                             if (currentEpoch || pastEpoch)
                             {
-                                turboOut.AnyPush = true;
-                                turboOut.Packets.AddLast(new PushedPacket(status, push, shortNotOk));
-                                DrainTurboLocked(turboOut, abortedReplies);
-                                if (turboOut.NoTurbo)
+                                state.AnyPush = true;
+                                state.Packets.AddLast(new PushedPacket(status, push, isShort));
+                                DrainTurboLocked(state, readyReplies);
+                                if (state.NoTurbo)
                                 {
-                                    failed = TakeWaitersLocked(turboOut);
+                                    failed = TakeWaitersLocked(state);
                                 }
-                                else if (turboOut.Started && !turboOut.Faulted && turboOut.ConsumedSinceReplenish >= TurboReplenishStep)
+                                else if (state.Started && !state.Faulted && state.ConsumedSinceReplenish >= TurboReplenishStep)
                                 {
-                                    int step = turboOut.ConsumedSinceReplenish;
-                                    turboOut.ConsumedSinceReplenish = 0;
-                                    actReply = GrantLocked(turboOut, ep, step);
+                                    int step = state.ConsumedSinceReplenish;
+                                    state.ConsumedSinceReplenish = 0;
+                                    grant = GrantLocked(state, ep, step);
                                 }
                             }
                         }
@@ -582,15 +582,15 @@ public static partial class UsbIpForwarder
                         return;
                     }
 
-                    foreach (byte[] replyBuffer in abortedReplies)
+                    foreach (byte[] replyBuffer in readyReplies)
                     {
                         await WriteLocalAsync(link, replyBuffer).ConfigureAwait(false);
                         trace?.Replies.Feed(replyBuffer);
                     }
 
-                    if (actReply != null)
+                    if (grant != null)
                     {
-                        await WriteRemoteAsync(link, actReply).ConfigureAwait(false);
+                        await WriteRemoteAsync(link, grant).ConfigureAwait(false);
                     }
                     if (failed != null)
                     {

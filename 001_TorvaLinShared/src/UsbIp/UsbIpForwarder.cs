@@ -152,8 +152,8 @@ public static partial class UsbIpForwarder
                 // Bytes 2-3 of the setup packet are wValue, whose high byte is the requested
                 // descriptor type.
                 ushort w = BinaryPrimitives.ReadUInt16LittleEndian(entry.Setup.AsSpan(2));
-                byte ifType = (byte)(w >> 8);
-                if (ifType != 0x02) continue; // TYPE_CONFIG
+                byte descType = (byte)(w >> 8);
+                if (descType != 0x02) continue; // TYPE_CONFIG
                 byte cfgVal = entry.Data[5];
                 // A value of 0 would mean "unconfigured" in SelectConfiguration, so it is stored
                 // as configuration 1.
