@@ -205,7 +205,7 @@ public sealed class ClipboardSync
                 return false;
             }
             // Chunks are at most 32 KiB; a 70 000-byte body goes as 32 768, 32 768 and 4 464.
-            var count = System.Math.Min(32 * 1024, _out.Length - _outOffset);
+            var count = System.Math.Min(ClipChunk.MaxData, _out.Length - _outOffset);
             frame = new TransferFrame(_outType, new ClipChunk(_outId, _out.Length, _outOffset, _out.AsMemory(_outOffset, count)).ToBytes());
             _outOffset += count;
             // Clearing _out after the last chunk makes HasPending false.

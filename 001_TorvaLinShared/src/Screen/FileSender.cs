@@ -309,9 +309,9 @@ public sealed class FileSender {
 
         // The first 6 bytes are left for the chunk header written below; the payload follows at
         // offset 6.
-        var buf = GC.AllocateUninitializedArray<byte>(6 + want);
+        var buf = GC.AllocateUninitializedArray<byte>(FileChunk.HeaderSize + want);
         int n;
-        try { n = job.Stream.ReadAtLeast(buf.AsSpan(6, want), want, throwOnEndOfStream: false); }
+        try { n = job.Stream.ReadAtLeast(buf.AsSpan(FileChunk.HeaderSize, want), want, throwOnEndOfStream: false); }
         catch (Exception ex) when (TransferPlan.IsDiskError(ex)) { n = -1; }
         // A short read or disk error sends End with ok false for this file; the job moves on to
         // the next item instead of failing.

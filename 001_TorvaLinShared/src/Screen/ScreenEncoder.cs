@@ -243,7 +243,7 @@ public sealed class ScreenEncoder
 
         // Budget starts at 11 and each rectangle adds 13 bytes on top of its data, so the total
         // tracks the serialized size.
-        long budget = 11;
+        long budget = ScreenFrame.HeaderSize;
         for (int priority = 0; priority <= PriorityLast; priority++)
             for (int offset = 0; offset < n; offset++)
             {
@@ -258,7 +258,7 @@ public sealed class ScreenEncoder
             // The first rectangle is always accepted, so each frame makes progress even when one
             // rectangle alone exceeds the budget.
             if ((hot || refine) && rects.Count > 0 && jpeg &&
-                budget + 13 + 0.5 * perPixel * r.W * r.H > fitLimit)
+                budget + ScreenFrame.RectHeaderSize + 0.5 * perPixel * r.W * r.H > fitLimit)
             {
                 // Stopping here records where to resume, so the next frame starts from this
                 // rectangle.
@@ -287,7 +287,7 @@ public sealed class ScreenEncoder
                 else _jpegBytesPerPixel = 0.8 * _jpegBytesPerPixel + 0.2 * cost;
             }
 
-            int cost2 = 13 + data.Length;
+            int cost2 = ScreenFrame.RectHeaderSize + data.Length;
             if (rects.Count > 0 && budget + cost2 > fitLimit)
             {
                 if (fit) _resume = (long)r.Y * src.Width + r.X;
@@ -339,7 +339,7 @@ public sealed class ScreenEncoder
         // The side fits half the budget at the current JPEG rate: 100000 bytes at 0.25 bytes per
         // pixel gives 200000 pixels, side 447, rounded down to 384.
         double bytes = System.Math.Max(1d, byteBudget / 2d) / System.Math.Max(0.01, _jpegBytesPerPixel);
-        int side = (int)System.Math.Min(512, System.Math.Sqrt(bytes));
+        int side = (int)System.Math.Min(TileDiffer.MaxMerge, System.Math.Sqrt(bytes));
         // Lado múltiplo del mosaico.
         return System.Math.Max(Tile, side / Tile * Tile);
     }

@@ -506,7 +506,7 @@ public sealed partial class TransferLink : IDisposable
                 // after an announced pause is always announced. Code 1 means paused and code 2 means resumed.
                 if (_side == TransferSide.Customer && ((_mask & 2) != 0 || (!value && _pauseSent)))
                 {
-                    Push(NoticeFrame(value ? (byte)1 : (byte)2, 0));
+                    Push(NoticeFrame(value ? TransferNotice.Paused : TransferNotice.Resumed, 0));
                     _pauseSent = value;
                 }
             }
@@ -623,7 +623,7 @@ public sealed partial class TransferLink : IDisposable
             // again.
             if ((mask & 2) != 0 && (before & 2) == 0 && _paused)
             {
-                Push(NoticeFrame(1, 0));
+                Push(NoticeFrame(TransferNotice.Paused, 0));
                 _pauseSent = true;
             }
         }
@@ -778,9 +778,9 @@ public sealed partial class TransferLink : IDisposable
 
     private void RemoteNotice(TransferNotice notice)
     {
-        if (notice.Code is 1 or 2)
+        if (notice.Code is TransferNotice.Paused or TransferNotice.Resumed)
         {
-            bool theirs = notice.Code == 1;
+            bool theirs = notice.Code == TransferNotice.Paused;
             bool mine;
             lock (_gate) { _peerPaused = theirs; mine = _paused; }
             _sender.Paused = theirs || mine;
