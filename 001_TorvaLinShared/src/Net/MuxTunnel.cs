@@ -297,7 +297,7 @@ public sealed class MuxTunnel : IDisposable
             buf[0] = type;
             BinaryPrimitives.WriteUInt32BigEndian(buf.AsSpan(1), streamId);
             BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(5), payload.Length);
-            if (!payload.IsEmpty) payload.Span.CopyTo(buf.AsSpan(9));
+            if (!payload.IsEmpty) payload.Span.CopyTo(buf.AsSpan(HeaderSize));
             // A partner that stops reading must not wedge us forever: the write
             // gate is global, so one unbounded write would freeze the whole tunnel.
             using var writeCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);

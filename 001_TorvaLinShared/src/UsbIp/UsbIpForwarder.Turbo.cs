@@ -408,7 +408,7 @@ public static partial class UsbIpForwarder
         var head = new byte[48];
         // Code 5 is the Turbo credit message. It carries ep at offset 16, epoch at offset 20 and
         // credits at offset 24.
-        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0, 4), 5);
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0, 4), UsbIpProto.CmdTurboInCredit);
         BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(16, 4), ep);
         BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(20, 4), epoch);
         BinaryPrimitives.WriteInt32BigEndian(head.AsSpan(24, 4), creditDelta);
@@ -507,7 +507,7 @@ public static partial class UsbIpForwarder
             uint command = BinaryPrimitives.ReadUInt32BigEndian(head);
             int payloadLength;
             // 6: empuje Turbo de un endpoint IN
-            if (command == 6 && turboEps != null)
+            if (command == UsbIpProto.RetTurboPushIn && turboEps != null)
             {
                 uint ep = BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(16));
                 int status = BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(20));

@@ -15,7 +15,7 @@ public static partial class UsbIpForwarder
 {
     /// <summary>
     /// Command codes 1 to 4 are the standard USB/IP ones; codes 5 (credit) and 6 (Turbo push) are
-    /// used only in Turbo mode and are written as literals further down.
+    /// used only in Turbo mode and are defined in UsbIpProto.
     /// </summary>
     private const uint CmdSubmit = 0x00000001;
     private const uint CmdUnlink = 0x00000002;
