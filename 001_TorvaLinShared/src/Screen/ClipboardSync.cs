@@ -139,8 +139,7 @@ public sealed class ClipboardSync
                     // PNG can differ in bytes from the received one.
                     if (_imageAppliedAt != long.MinValue && _clock() - _imageAppliedAt <= EchoWindowMs)
                     {
-                        var applied = _imageApplied;
-                        if (applied.W == pw && applied.H == ph)
+                        if (_imageApplied.W == pw && _imageApplied.H == ph)
                         {
                             // read back shortly after the landing with the same size: the re-encoded
                             // received image, which becomes the shared content from now on
@@ -249,7 +248,7 @@ public sealed class ClipboardSync
                 return null;
             }
             if (_inGot + chunk.Data.Length > _in.Length)
-                System.Array.Resize(ref _in, (int)System.Math.Min((long)_inTotal, System.Math.Max(_in.Length * 2L, _inGot + chunk.Data.Length)));
+                System.Array.Resize(ref _in, (int)System.Math.Min(_inTotal, System.Math.Max(_in.Length * 2L, _inGot + chunk.Data.Length)));
             chunk.Data.Span.CopyTo(_in.AsSpan(_inGot));
             _inGot += chunk.Data.Length;
             if (_inGot < _inTotal) return null;

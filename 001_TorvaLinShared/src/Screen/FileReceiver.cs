@@ -273,7 +273,7 @@ public sealed class FileReceiver
 		_active = null;
 		RemoveEmptyFolders(job);
 		Reply(new TransferFrame(TransferTypes.FileAck(_side),
-			new FileAck(job.Id, job.Received, (ushort)job.FilesOk, (byte)(FileAck.FlagAccepted | FileAck.FlagDone)).ToBytes()));
+			new FileAck(job.Id, job.Received, (ushort)job.FilesOk, FileAck.FlagAccepted | FileAck.FlagDone).ToBytes()));
 		Report(job, TransferError.None);
 	}
 

@@ -211,7 +211,7 @@ public sealed class ScreenEncoder
     // Ritmo de vídeo en un mosaico: al menos cuatro transiciones en los
     // últimos seis fotogramas.
     private bool IsHot(int tile) =>
-        BitOperations.PopCount((uint)_heat[tile]) >= HotChanges;
+        BitOperations.PopCount(_heat[tile]) >= HotChanges;
     /// <summary>
     /// A negative value means no hot sample yet; the estimate then falls back to half the JPEG
     /// rate.

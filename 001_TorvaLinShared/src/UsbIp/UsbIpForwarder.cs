@@ -173,9 +173,7 @@ public static partial class UsbIpForwarder
 
             foreach (var kv in rawByCfg)
             {
-                var cfgVal = kv.Key;
-                var raw = kv.Value;
-                topo._configs[cfgVal] = ParseSingleConfig(raw);
+                topo._configs[kv.Key] = ParseSingleConfig(kv.Value);
             }
 
             // The activeConfig given by the caller is only honoured if its descriptor is in the
