@@ -246,13 +246,13 @@ public sealed partial class UsbipdWin : IUsbIpHost
 
     public async Task ShareAsync(string busId)
     {
-        bool useOld;
+        bool usePolicy;
         lock (_gate)
         {
             if (_policies.ContainsKey(busId)) return;
-            useOld = _usePolicy;
+            usePolicy = _usePolicy;
         }
-        if (!useOld) return;
+        if (!usePolicy) return;
         var r = await Run("policy", "add", "--effect", "Allow", "--operation", "AutoBind", "--busid", busId)
             .ConfigureAwait(false);
 

@@ -371,14 +371,14 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             // The per-device list is built only when the global list yields no candidate.
             if (!TryPickWinUsbDriver(hInstall, ref devInstall, out var winUsbDriver))
             {
-                var part2Params = SP_DEVINSTALL_PARAMS_W.Create();
-                if (!SetupDiGetDeviceInstallParamsW(hInstall, ref devInstall, ref part2Params))
-                    part2Params = SP_DEVINSTALL_PARAMS_W.Create();
+                var deviceParams = SP_DEVINSTALL_PARAMS_W.Create();
+                if (!SetupDiGetDeviceInstallParamsW(hInstall, ref devInstall, ref deviceParams))
+                    deviceParams = SP_DEVINSTALL_PARAMS_W.Create();
 
-                part2Params.Flags |= DI_QUIETINSTALL | DI_ENUMSINGLEINF;
-                part2Params.FlagsEx |= DI_FLAGSEX_ALLOWEXCLUDEDDRVS;
-                part2Params.DriverPath = winUsbInf;
-                if (!SetupDiSetDeviceInstallParamsW(hInstall, ref devInstall, ref part2Params))
+                deviceParams.Flags |= DI_QUIETINSTALL | DI_ENUMSINGLEINF;
+                deviceParams.FlagsEx |= DI_FLAGSEX_ALLOWEXCLUDEDDRVS;
+                deviceParams.DriverPath = winUsbInf;
+                if (!SetupDiSetDeviceInstallParamsW(hInstall, ref devInstall, ref deviceParams))
                 {
                     Diag.Note($"evteza: SetupDiSetDeviceInstallParamsW(dev) err=0x{Marshal.GetLastWin32Error():X8}");
                     return false;

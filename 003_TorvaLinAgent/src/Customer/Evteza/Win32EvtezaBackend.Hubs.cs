@@ -170,10 +170,10 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
                 CM_Get_Parent(out var parentInst, devInfoData.DevInst, 0);
 
                 var address = GetDeviceRegistryDword(hDevInfo, ref devInfoData, SPDRP_ADDRESS);
-                var locP = GetDeviceRegistryString(hDevInfo, ref devInfoData, 0x09);
-                var mfg = GetDeviceRegistryString(hDevInfo, ref devInfoData,
+                var driverKey = GetDeviceRegistryString(hDevInfo, ref devInfoData, 0x09);
+                var service = GetDeviceRegistryString(hDevInfo, ref devInfoData,
                     0x04 /* SPDRP_SERVICE */) ?? "";
-                var drv = GetDeviceRegistryString(hDevInfo, ref devInfoData,
+                var description = GetDeviceRegistryString(hDevInfo, ref devInfoData,
                     0x00 /* SPDRP_DEVICEDESC */) ?? "";
                 var friendly = GetDeviceRegistryString(hDevInfo, ref devInfoData,
                     SPDRP_FRIENDLYNAME) ?? "";
@@ -183,9 +183,9 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
                     devInfoData.DevInst,
                     parentInst,
                     address,
-                    locP,
-                    mfg,
-                    drv,
+                    driverKey,
+                    service,
+                    description,
                     friendly));
             }
         }

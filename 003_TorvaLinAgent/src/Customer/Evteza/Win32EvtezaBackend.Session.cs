@@ -223,16 +223,16 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
         public SessionHealth CheckHealth(byte hubConfiguration)
         {
             byte? deviceCfg = QueryDeviceConfiguration(out var devWin32);
-            var changedPipes = new List<string>();
+            var failedPipes = new List<string>();
             // Every pipe is reset whether or not the device answered, so pipe health is always
             // measured.
             foreach (var p in _pipesByAddress.Values.OrderBy(x => x.PipeId))
             {
                 if (!WinUsb_ResetPipe(p.InterfaceHandle, p.PipeId))
-                    changedPipes.Add($"0x{p.PipeId:X2}:{Marshal.GetLastWin32Error()}");
+                    failedPipes.Add($"0x{p.PipeId:X2}:{Marshal.GetLastWin32Error()}");
             }
             var devCfgStr = deviceCfg.HasValue ? deviceCfg.Value.ToString() : $"sin respuesta (Win32 {devWin32})";
-            var pipeHealth = changedPipes.Count == 0 ? "ninguna" : string.Join(",", changedPipes);
+            var pipeHealth = failedPipes.Count == 0 ? "ninguna" : string.Join(",", failedPipes);
             Diag.Note($"evteza: salud [{BusId}]: configuración según el hub={hubConfiguration}, según el dispositivo={devCfgStr}, tuberías con fallo al limpiar (tubería:Win32)={pipeHealth}");
 
             // A null result compares unequal to 0, so a silent device does not count as
@@ -251,7 +251,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
                     return SessionHealth.ConfigurationMismatch;
             }
 
-            return changedPipes.Count == 0 ? SessionHealth.Healthy : SessionHealth.PipesFailing;
+            return failedPipes.Count == 0 ? SessionHealth.Healthy : SessionHealth.PipesFailing;
         }
 
         /// <summary>
