@@ -146,7 +146,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             IntPtr.Zero,
             "USB",
             IntPtr.Zero,
-            2 | 4); // DIGCF_PRESENT=2, DIGCF_ALLCLASSES=4
+            DIGCF_PRESENT | DIGCF_ALLCLASSES);
 
         // A failed enumeration gives an empty list. On every other path the finally block frees
         // the device info list.
@@ -172,7 +172,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
                 var address = GetDeviceRegistryDword(hDevInfo, ref devInfoData, SPDRP_ADDRESS);
                 var driverKey = GetDeviceRegistryString(hDevInfo, ref devInfoData, 0x09);
                 var service = GetDeviceRegistryString(hDevInfo, ref devInfoData,
-                    0x04 /* SPDRP_SERVICE */) ?? "";
+                    SPDRP_SERVICE) ?? "";
                 var description = GetDeviceRegistryString(hDevInfo, ref devInfoData,
                     0x00 /* SPDRP_DEVICEDESC */) ?? "";
                 var friendly = GetDeviceRegistryString(hDevInfo, ref devInfoData,
@@ -320,7 +320,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             }
 
             if (parentSvc.Length == 0)
-                parentSvc = GetDevNodeStringProperty(parentDevInst, 0x00000005) ?? "";
+                parentSvc = GetDevNodeStringProperty(parentDevInst, CM_DRP_SERVICE) ?? "";
 
             if (IsVirtualUsbIpToken(parentInstanceId) || IsVirtualUsbIpService(parentSvc))
                 virtualFound = true;

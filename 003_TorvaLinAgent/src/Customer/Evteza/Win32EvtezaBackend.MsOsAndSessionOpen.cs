@@ -558,7 +558,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
 
     private static string[]? ReadDeviceInterfaceGuids(IntPtr hDevInfo, ref SP_DEVINFO_DATA devInfo)
     {
-        IntPtr key = SetupDiOpenDevRegKey(hDevInfo, ref devInfo, 1u /* DICS_FLAG_GLOBAL */, 0, 1u /* DIREG_DEV */, 1u /* KEY_QUERY_VALUE */);
+        IntPtr key = SetupDiOpenDevRegKey(hDevInfo, ref devInfo, DICS_FLAG_GLOBAL, 0, DIREG_DEV, KEY_QUERY_VALUE);
         // SetupDiOpenDevRegKey reports failure as INVALID_HANDLE_VALUE; zero is rejected too.
         if (key == InvalidHandleValue || key == IntPtr.Zero)
             return null;
@@ -580,10 +580,10 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
 
     private static void WriteDeviceInterfaceGuids(IntPtr hDevInfo, ref SP_DEVINFO_DATA devInfo, string[] guids)
     {
-        IntPtr key = SetupDiOpenDevRegKey(hDevInfo, ref devInfo, 1u /* DICS_FLAG_GLOBAL */, 0, 1u /* DIREG_DEV */, 2u /* KEY_SET_VALUE */);
+        IntPtr key = SetupDiOpenDevRegKey(hDevInfo, ref devInfo, DICS_FLAG_GLOBAL, 0, DIREG_DEV, KEY_SET_VALUE);
         // When the device key does not exist yet, it is created.
         if (key == InvalidHandleValue || key == IntPtr.Zero)
-            key = SetupDiCreateDevRegKeyW(hDevInfo, ref devInfo, 1u /* DICS_FLAG_GLOBAL */, 0, 1u /* DIREG_DEV */, IntPtr.Zero, null);
+            key = SetupDiCreateDevRegKeyW(hDevInfo, ref devInfo, DICS_FLAG_GLOBAL, 0, DIREG_DEV, IntPtr.Zero, null);
         if (key == InvalidHandleValue || key == IntPtr.Zero)
             throw new Win32Exception(Marshal.GetLastWin32Error(), "SetupDiOpenDevRegKey/Create failed for DeviceInterfaceGUIDs.");
         try
@@ -606,7 +606,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
 
     private static void RestoreInterfaceGuids(IntPtr hDevInfo, ref SP_DEVINFO_DATA devInfo, string[]? previous, bool deleteIfNull)
     {
-        IntPtr key = SetupDiOpenDevRegKey(hDevInfo, ref devInfo, 1u /* DICS_FLAG_GLOBAL */, 0, 1u /* DIREG_DEV */, 2u /* KEY_SET_VALUE */);
+        IntPtr key = SetupDiOpenDevRegKey(hDevInfo, ref devInfo, DICS_FLAG_GLOBAL, 0, DIREG_DEV, KEY_SET_VALUE);
         if (key == InvalidHandleValue || key == IntPtr.Zero)
             return;
         try

@@ -659,18 +659,18 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
 			{
 			case 0:
 				return 0;
-			case 995: // ERROR_OPERATION_ABORTED
+			case ERROR_OPERATION_ABORTED:
 				return LinuxErrnoConnReset;
 			case 121: // ERROR_SEM_TIMEOUT
 			case 1460: // ERROR_TIMEOUT
 				return LinuxErrnoTimedOut;
-			case 31: // ERROR_GEN_FAILURE (STALL)
+			case ERROR_GEN_FAILURE: // STALL
 				return LinuxErrnoPipe;
 			case 2:
 			case 21:
 			case 22:
 			case 433:
-			case 1167: // ERROR_DEVICE_NOT_CONNECTED
+			case ERROR_DEVICE_NOT_CONNECTED:
 				return LinuxErrnoNoDev;
 			case 234: // ERROR_MORE_DATA
 				return LinuxErrnoOverflow;
