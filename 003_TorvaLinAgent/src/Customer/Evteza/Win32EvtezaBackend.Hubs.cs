@@ -211,7 +211,7 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             ref guid,
             null,
             IntPtr.Zero,
-            DIF_PROPERTYCHANGE);
+            DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
 
         if (hDevInfo == InvalidHandleValue)
             return list;
