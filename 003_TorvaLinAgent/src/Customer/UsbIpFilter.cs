@@ -76,7 +76,7 @@ public static class UsbIpFilter
                 h = await OpHeader.ReadAsync(remote, deadline.Token).ConfigureAwait(false);
             string busId;
             {
-                if (h.Code == 0x8005) // OP_REQ_DEVLIST
+                if (h.Code == UsbIpProto.OpReqDevlist)
                 {
                     await local.WriteAsync(h.ToBytes()).ConfigureAwait(false);
 
@@ -104,7 +104,7 @@ public static class UsbIpFilter
                     await remote.WriteAsync(listing).ConfigureAwait(false);
                     return null;
                 }
-                else if (h.Code == 0x8003) // OP_REQ_IMPORT
+                else if (h.Code == UsbIpProto.OpReqImport)
                 {
                     byte[] devHeader;
                     using (var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
@@ -117,7 +117,7 @@ public static class UsbIpFilter
                     {
                         // A refusal keeps the client's protocol version, so the client can read
                         // it.
-                        await remote.WriteAsync(new OpHeader(h.Version, 3, 4).ToBytes()).ConfigureAwait(false);
+                        await remote.WriteAsync(new OpHeader(h.Version, UsbIpProto.OpRepImport, UsbIpProto.StNoDev).ToBytes()).ConfigureAwait(false);
                         return Text.T("a.blocked.port", ["port", busId]);
                     }
 
@@ -168,7 +168,7 @@ public static class UsbIpFilter
                         if (udev.BusId != busId ||
                             !await allow(busId, udev.VendorId, udev.ProductId).ConfigureAwait(false))
                         {
-                            await remote.WriteAsync(new OpHeader(h.Version, 3, 4).ToBytes()).ConfigureAwait(false);
+                            await remote.WriteAsync(new OpHeader(h.Version, UsbIpProto.OpRepImport, UsbIpProto.StNoDev).ToBytes()).ConfigureAwait(false);
                             return Text.T("a.blocked.device", ["port", busId]);
                         }
 
@@ -216,7 +216,7 @@ public static class UsbIpFilter
                                     prefetchFailed?.Invoke(busId, e);
 
                                     await remote.WriteAsync(new OpHeader(
-                                            h.Version, 3, 5).ToBytes())
+                                            h.Version, UsbIpProto.OpRepImport, UsbIpProto.StError).ToBytes())
                                         .ConfigureAwait(false);
                                     // On a failed prefetch the client gets a refusal, and null is
                                     // returned rather than a reason text. The reason goes through
@@ -276,13 +276,13 @@ public static class UsbIpFilter
                     // service is never asked about it.
                     if (!await allow(busId, info.VendorId, info.ProductId).ConfigureAwait(false))
                     {
-                        await remote.WriteAsync(new OpHeader(h.Version, 3, 4).ToBytes()).ConfigureAwait(false);
+                        await remote.WriteAsync(new OpHeader(h.Version, UsbIpProto.OpRepImport, UsbIpProto.StNoDev).ToBytes()).ConfigureAwait(false);
                         return (true, Text.T("a.blocked.device", ["port", busId]));
                     }
 
                     // The success header is made here with status 0, because no service reply
                     // exists for a held port.
-                    byte[] announce = [.. new OpHeader(h.Version, 3, 0).ToBytes(), .. held.Udev];
+                    byte[] announce = [.. new OpHeader(h.Version, UsbIpProto.OpRepImport, UsbIpProto.StOk).ToBytes(), .. held.Udev];
                     if (prefetch != null)
                     {
                         // The hold's saved bundle stands in for a fetched prefetch list, and an
