@@ -416,9 +416,9 @@ internal sealed partial class Win32EvtezaBackend : IEvtezaBackend
             // Each driver list is destroyed only if it was actually built, the per-device one also
             // needing an opened device.
             if (perDeviceEnumerated && perDeviceState)
-                SetupDiDestroyDriverInfoList(hInstall, ref devInstall, (uint)SPDIT_CLASSDRIVER);
+                SetupDiDestroyDriverInfoList(hInstall, ref devInstall, SPDIT_CLASSDRIVER);
             if (globalState)
-                SetupDiDestroyDriverInfoList(hInstall, IntPtr.Zero, (uint)SPDIT_CLASSDRIVER);
+                SetupDiDestroyDriverInfoList(hInstall, IntPtr.Zero, SPDIT_CLASSDRIVER);
             SetupDiDestroyDeviceInfoList(hInstall);
         }
 

@@ -152,7 +152,7 @@ internal sealed class FrameScaler
                     if (rowTag[o] != n)
                     {
                         // Reducción horizontal de la fila fuente al intermedio.
-                        Horizontal((ReadOnlySpan<uint>)MemoryMarshal.Cast<byte, uint>(src.AsSpan(n * srcStride, SrcW * 4)), rows[o], xa, xEnd);
+                        Horizontal(MemoryMarshal.Cast<byte, uint>(src.AsSpan(n * srcStride, SrcW * 4)), rows[o], xa, xEnd);
                         rowTag[o] = n;
                     }
                 }
