@@ -132,9 +132,8 @@ internal sealed class FrameScaler
         // reused for a different region.
         Array.Fill(_rowTag, -1);               // descarta el intermedio de la llamada anterior
         int taps = _yTaps;
-        int xa = x0, xEnd = x1;
-        _rowX0 = xa;
-        _rowX1 = xEnd;
+        _rowX0 = x0;
+        _rowX1 = x1;
         var rows = _rows;
         var rowTag = _rowTag;
         int ring = rows.Length;
@@ -152,7 +151,7 @@ internal sealed class FrameScaler
                     if (rowTag[o] != n)
                     {
                         // Reducción horizontal de la fila fuente al intermedio.
-                        Horizontal(MemoryMarshal.Cast<byte, uint>(src.AsSpan(n * srcStride, SrcW * 4)), rows[o], xa, xEnd);
+                        Horizontal(MemoryMarshal.Cast<byte, uint>(src.AsSpan(n * srcStride, SrcW * 4)), rows[o], x0, x1);
                         rowTag[o] = n;
                     }
                 }
@@ -169,7 +168,7 @@ internal sealed class FrameScaler
                 ulong weight = coefs[0], rest = coefs[1];
                 // Each lane holds at most 255 times 256 after the vertical pass, which stays
                 // within the 16 bits of the lane.
-                for (int x = xa; x < xEnd; x++) line[x] = Pack(row[x] * weight + after[x] * rest);
+                for (int x = x0; x < x1; x++) line[x] = Pack(row[x] * weight + after[x] * rest);
             }
             else if (_yTaps == 3)
             {
@@ -177,11 +176,11 @@ internal sealed class FrameScaler
                 var middle = rows[(first + 1) % ring];
                 var after = rows[(first + 2) % ring];
                 ulong weight = coefs[0], rest = coefs[1], last = coefs[2];
-                for (int x = xa; x < xEnd; x++)
+                for (int x = x0; x < x1; x++)
                     line[x] = Pack(row[x] * weight + middle[x] * rest + after[x] * last);
             }
             else
-                for (int x = xa; x < xEnd; x++)
+                for (int x = x0; x < x1; x++)
                 {
                     ulong acc = 0;
                     for (int t = 0; t < _yTaps; t++)

@@ -198,8 +198,7 @@ internal sealed class CustomerTransfers : IDisposable
         }
 
         // Sólo lo que llegó bien: lo pegado se pega y se avisa al técnico; lo soltado se muestra en su carpeta.
-        var outgoing = info.Outgoing;
-        if (outgoing || !r.Ok || r.TopLevel.Count == 0) return;
+        if (info.Outgoing || !r.Ok || r.TopLevel.Count == 0) return;
         if (info.Purpose == TransferPurpose.Paste)
         {
             // The technician is told "pasted" only if the files reached the clipboard and the
