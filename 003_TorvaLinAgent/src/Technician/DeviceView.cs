@@ -3,10 +3,10 @@ using TorvaLin.Shared.Protocol;
 namespace TorvaLin.Agent.Technician;
 
 // One row in the device list, at any device state — USB-Sharing server-watch passive listing —
-// not requiring a `device.open` (`peri-usb-sharing-2.html#technician` §4.1: "polling `device.list`
-// every ~2 s" + "a client `device.request` (§5.1) from the 'Available' device distinct from 'Mounted', opening it").
-// The panel renders `Want`/`Requested`/`Error` as asserted state per `peri-usb-sharing-2.html#problems`
-// P10 — never `opening…`/`attached` (unmounted ≠ detached, P9). `Requested` is per-device: a `device.request`
+// not requiring a `device.open` ("polling `device.list`
+// every ~2 s" + "a client `device.request` from the 'Available' device distinct from 'Mounted', opening it").
+// The panel renders `Want`/`Requested`/`Error` as asserted state
+// — never `opening…`/`attached` (unmounted ≠ detached). `Requested` is per-device: a `device.request`
 // (with an optional Sunshine/Moonlight request id) is sent that row stays `Available`
 // with a control disabled until a `state.changed` (the server's denial — its own, relayed)
 // or the holder's grant — after which the streaming session (our own connection) establishes (`'Mounting'`) the
@@ -16,11 +16,11 @@ public sealed record DeviceView(
     bool Requested = false, bool Denied = false)
 {
     // `MountState.Queued` — "a client `device.request` is pending for this device" in the spec's words —
-    // is what the button reads instead of greying on any unmodelled reason (mock.html §5:
-    // "without this a server running before Stage 2 just greys").
+    // is what the button reads instead of greying on any unmodelled reason (without
+    // this an older server just greys).
     public MountState State => Mounted ? MountState.Mounted
         : Want && Requested && Info.NeedsPermission ? MountState.Queued
-        : Want && !Info.Present ? MountState.WaitingForDevice // mock.html §5: PC selected but device gone private
+        : Want && !Info.Present ? MountState.WaitingForDevice // PC selected but device gone private
         : Want && Error is { } && !Mounting ? MountState.Failed // failed attempt, not "still mounting"
         : Want ? MountState.Mounting
         : !Info.NeedsPermission && !Info.Present ? MountState.Empty

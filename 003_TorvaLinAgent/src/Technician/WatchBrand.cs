@@ -1,6 +1,6 @@
 namespace TorvaLin.Agent.Technician;
 
-// Stage2-2026-07-14_01.md §1.3 + Stage2-2026-07-16_01.md: a VID this agent watches and the
+// A VID this agent watches and the
 // modes it programs — the standard SoC brands (MediaTek 0e8d / Unisoc 1782 / Qualcomm 05c6).
 public sealed record WatchBrand(string Vid, string Name, string Modes)
 {
