@@ -23,14 +23,14 @@ public sealed class DemoUsbIpClient : IUsbIpClient
         var c = new NetworkStream(s, ownsSocket: true);
         await c.WriteAsync(UsbIpProto.ImportRequest(busId), ct).ConfigureAwait(false);
         var rep = await OpHeader.ReadAsync(c, ct).ConfigureAwait(false);
-        if (rep.Status != 0)
+        if (rep.Status != UsbIpProto.StOk)
         {
             c.Dispose();
             throw new InvalidOperationException(UsbIpProto.StatusText(rep.Status));
         }
         // The 312-byte device description must be consumed before the stream is kept, even though
         // its contents are ignored.
-        await c.ReadExactlyAsync(new byte[312], ct).ConfigureAwait(false);
+        await c.ReadExactlyAsync(new byte[UsbIpProto.UdevSize], ct).ConfigureAwait(false);
         // Re-attaching the same busid overwrites the entry without disposing the previous stream.
         lock (_gate) { _conns[busId] = c; return ++_port; }   // puerto vhci ficticio
     }

@@ -80,7 +80,7 @@ public sealed class DemoUsbIpHost : IUsbIpHost
         {
             var hdr = await OpHeader.ReadAsync(c).ConfigureAwait(false);
             // Any other opcode ends the session silently with no reply.
-            if (hdr.Code != 0x8003) return;   // OP_REQ_IMPORT
+            if (hdr.Code != UsbIpProto.OpReqImport) return;   // OP_REQ_IMPORT
             (busId, _) = await UsbIpProto.ReadBusIdAsync(c).ConfigureAwait(false);
 
             Dev? dev;
@@ -93,7 +93,7 @@ public sealed class DemoUsbIpHost : IUsbIpHost
             }
             if (dev is null)
             {
-                await c.WriteAsync(new OpHeader(0x0111, 0x0003, 4).ToBytes()).ConfigureAwait(false);   // OP_REP_IMPORT con error
+                await c.WriteAsync(new OpHeader(UsbIpProto.Version, UsbIpProto.OpRepImport, UsbIpProto.StNoDev).ToBytes()).ConfigureAwait(false);   // OP_REP_IMPORT con error
                 // Cleared so the finally block does not release a busid that another session still
                 // holds.
                 busId = null;   // no se está utilizando; no se libera
@@ -102,7 +102,7 @@ public sealed class DemoUsbIpHost : IUsbIpHost
 
             // Cabecera de 8 bytes + descripción del dispositivo de 312: busid en 256, idVendor/idProduct en 300/302.
             var rep = new byte[320];
-            new OpHeader(0x0111, 0x0003, 0).Write(rep);
+            new OpHeader(UsbIpProto.Version, UsbIpProto.OpRepImport, UsbIpProto.StOk).Write(rep);
             // Offsets are shifted by the 8-byte header: busid at 8+256=264, idVendor at 8+300=308,
             // idProduct at 8+302=310.
             System.Text.Encoding.ASCII.GetBytes(busId).CopyTo(rep, 264);

@@ -1186,7 +1186,7 @@ public sealed class TechnicianClient
         // The reply reuses the request's version. Its code is 3 and it carries only a status word,
         // so a refused import never reaches the remote side.
         async Task Refuse(uint status) =>
-            await local.WriteAsync(new OpHeader(h.Version, 3, status).ToBytes()).ConfigureAwait(false);
+            await local.WriteAsync(new OpHeader(h.Version, UsbIpProto.OpRepImport, status).ToBytes()).ConfigureAwait(false);
 
         try
         {
@@ -1199,7 +1199,7 @@ public sealed class TechnicianClient
                 {
                     h = await OpHeader.ReadAsync(local, cts.Token).ConfigureAwait(false);
                     head = h.ToBytes();
-                    if (h.Code == 0x8003)
+                    if (h.Code == UsbIpProto.OpReqImport)
                     {
                         var (id, raw) = await UsbIpProto.ReadBusIdAsync(local, cts.Token).ConfigureAwait(false);
                         busId = id;
@@ -1209,7 +1209,7 @@ public sealed class TechnicianClient
                     }
                 }
 
-                var import = h.Code == 0x8003;
+                var import = h.Code == UsbIpProto.OpReqImport;
                 // CanImport answers 4 when the port is gone or empty and 1 when the device is not
                 // wanted.
                 if (import && !CanImport(s, busId, out var refuse))
@@ -1234,7 +1234,7 @@ public sealed class TechnicianClient
                             report = present && s.Devs.TryGetValue(busId, out var d) && d.Want;
                             // Status 4 (not present) lets the attach loop treat this as a vanished
                             // device rather than a failure.
-                            status = present ? 1u : 4u;
+                            status = present ? UsbIpProto.StNa : UsbIpProto.StNoDev;
                         }
                         if (report) SetError(s, busId, Text.T("t.err.channel"));
                         await Refuse(status).ConfigureAwait(false);
@@ -1268,10 +1268,10 @@ public sealed class TechnicianClient
                 // With prefetch, a successful reply is followed by the 312-byte device record,
                 // then a 4-byte big-endian length, then a blob of at most 64 KiB. All three must
                 // be read before anything is written locally, or the stream would lose sync.
-                if (reply.Status == 0 && s.Prefetch)
+                if (reply.Status == UsbIpProto.StOk && s.Prefetch)
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-                    device = await Pipe.ReadExactAsync(remote, 312, cts.Token).ConfigureAwait(false);
+                    device = await Pipe.ReadExactAsync(remote, UsbIpProto.UdevSize, cts.Token).ConfigureAwait(false);
                     var length = BinaryPrimitives.ReadInt32BigEndian(await Pipe.ReadExactAsync(remote, 4, cts.Token).ConfigureAwait(false));
                     // The length is rejected outside 0..65536, so a corrupt length cannot allocate
                     // an unbounded buffer.
@@ -1286,11 +1286,11 @@ public sealed class TechnicianClient
                 await local.WriteAsync(reply.ToBytes()).ConfigureAwait(false);
                 if (device != null) await local.WriteAsync(device).ConfigureAwait(false);
 
-                if (reply.Status != 0)
+                if (reply.Status != UsbIpProto.StOk)
                 {
                     // Status 4 pauses 380 ms first. This mirrors the not-found delay in
                     // AttachAsync, giving a replug time to show up before the error is judged.
-                    if (reply.Status == 4) await Util.SafeDelay(TimeSpan.FromMilliseconds(380), s.Cts.Token).ConfigureAwait(false);
+                    if (reply.Status == UsbIpProto.StNoDev) await Util.SafeDelay(TimeSpan.FromMilliseconds(380), s.Cts.Token).ConfigureAwait(false);
                     bool quiet;
                     lock (_gate)
                     {
@@ -1299,15 +1299,15 @@ public sealed class TechnicianClient
                         // The error stays quiet when the device is no longer wanted or present, or
                         // when a not-found falls within the disconnect grace, since a short replug
                         // would otherwise show a false error.
-                        quiet = !(Live(s) && d != null && d.Want && s.Find(busId) is { Present: true }) || reply.Status == 4 && inGrace;
+                        quiet = !(Live(s) && d != null && d.Want && s.Find(busId) is { Present: true }) || reply.Status == UsbIpProto.StNoDev && inGrace;
                     }
                     if (!quiet)
                     {
                         SetError(s, busId, reply.Status switch
                         {
-                            2 => DeviceBusyText,
-                            4 => Text.T("t.err.notfound"),
-                            3 => Text.T("t.err.reply", ["status", Text.T("t.usbip.deverr")]),
+                            UsbIpProto.StDevBusy => DeviceBusyText,
+                            UsbIpProto.StNoDev => Text.T("t.err.notfound"),
+                            UsbIpProto.StDevErr => Text.T("t.err.reply", ["status", Text.T("t.usbip.deverr")]),
                             _ => Text.T("t.err.reply", ["status", Text.T("t.usbip.other", ["n", reply.Status])])
                         });
                     }
@@ -1358,7 +1358,7 @@ public sealed class TechnicianClient
                     {
                         // When the device record was not consumed above, the trace is told to skip
                         // its 312 bytes at the start of the reply stream.
-                        trace = new UsbIpTrace(device == null ? 312 : 0);
+                        trace = new UsbIpTrace(device == null ? UsbIpProto.UdevSize : 0);
                         await Pipe.SpliceAsync(local, remote, outbound, inbound, trace.Commands.Feed, trace.Replies.Feed).ConfigureAwait(false);
                     }
 
@@ -1420,9 +1420,9 @@ public sealed class TechnicianClient
     {
         lock (_gate)
         {
-            if (!Live(s) || s.Find(busId) is not { Present: true }) { refuseStatus = 4; return false; }
-            if (!s.Devs.TryGetValue(busId, out var d) || !d.Want) { refuseStatus = 1; return false; }
-            refuseStatus = 0;
+            if (!Live(s) || s.Find(busId) is not { Present: true }) { refuseStatus = UsbIpProto.StNoDev; return false; }
+            if (!s.Devs.TryGetValue(busId, out var d) || !d.Want) { refuseStatus = UsbIpProto.StNa; return false; }
+            refuseStatus = UsbIpProto.StOk;
             return true;
         }
     }
