@@ -473,14 +473,14 @@ public sealed class ScreenShare : IDisposable
         string? name = null;
         switch (notice.Code)
         {
-            case 1: // pausa
-            case 2: // reanudación
+            case TransferNotice.Paused: // pausa
+            case TransferNotice.Resumed: // reanudación
                 // Code 1 pauses and code 2 resumes; any other code in these two cases is not
                 // reached.
-                lock (_gate) _paused = notice.Code == 1;
+                lock (_gate) _paused = notice.Code == TransferNotice.Paused;
                 Raise();
                 break;
-            case 3: // pegado confirmado
+            case TransferNotice.Pasted: // pegado confirmado
                 lock (_gate)
                 {
                     // The stored name is taken out with the removal, so a second confirmation for

@@ -264,7 +264,7 @@ public sealed class ScreenViewer : IDisposable
             var (type, payload) = next.Value;
             bool isTransfer = ScreenWire.IsTransfer(type);
             if (isTransfer) _transfer?.OnFrame(type, payload);
-            else { bytes += 5 + payload.Length; _totalBytes += 5 + payload.Length; }
+            else { bytes += ScreenWire.HeaderSize + payload.Length; _totalBytes += ScreenWire.HeaderSize + payload.Length; }
 
             // Transfer frames are switched on 0, which matches no case, so only the transfer link
             // sees them.
