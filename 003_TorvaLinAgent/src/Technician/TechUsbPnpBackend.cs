@@ -426,7 +426,7 @@ public static partial class TechUsbPnp
         {
             var nodes = new List<UsbDevNodeSnapshot>();
             // DIGCF_PRESENT (0x02) | DIGCF_ALLCLASSES (0x04): todos los dispositivos PRESENTES.
-            var hDevInfo = SetupDiGetClassDevsW(IntPtr.Zero, "USB", IntPtr.Zero, 6u);
+            var hDevInfo = SetupDiGetClassDevsW(IntPtr.Zero, "USB", IntPtr.Zero, DIGCF_PRESENT | DIGCF_ALLCLASSES);
             // A failed query yields an empty list, which callers treat as no targets.
             if (hDevInfo == InvalidHandleValue) return nodes;
 
