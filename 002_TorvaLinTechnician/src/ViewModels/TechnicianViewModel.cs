@@ -236,7 +236,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         _screens.Clear();
         _screenCodec?.Dispose(); // the image decoders, owned from out here
         _clipboard?.Dispose();   // and the worker that owns the wpf one
-        // Give the crash buffer one last chance to leave before the process goes away (#113).
+        // Give the crash buffer one last chance to leave before the process goes away.
         await DiagCloud.FlushAsync(TimeSpan.FromMilliseconds(1500));
         _cts.Cancel();
         _clock.Stop();
@@ -280,7 +280,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
 
     public ChatViewModel Chat { get; }
 
-    /// <summary>The situations somebody can send (#117): the same saved replies as the left-hand column.</summary>
+    /// <summary>The situations somebody can send: the same saved replies as the left-hand column.</summary>
     public IReadOnlyList<Guide> GuideOptions => Guides.All;
 
     public void SendGuide(Guide g)
@@ -534,7 +534,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         OnPropertyChanged(null);
     }
 
-    // ---- the bell = quiet demo mode (#113'h) -------------------------------------------------
+    // ---- the bell = quiet demo mode -------------------------------------------------
     public bool SoundOn
     {
         get => _settings.SoundOn;
@@ -554,7 +554,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
     }
 
-    // ---- last session recap (#113'j) ---------------------------------------------------------
+    // ---- last session recap ---------------------------------------------------------
     bool _hasLastSession;
     public bool HasLastSession { get => _hasLastSession; private set => Set(ref _hasLastSession, value); }
 
@@ -686,7 +686,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         private set => Set(ref _consoleRunning, value);
     }
 
-    /// <summary>Green when adb is active, blue for fastboot (#139).</summary>
+    /// <summary>Green when adb is active, blue for fastboot.</summary>
     public string ConsoleTone => _consoleTool == ConsoleTool.Fastboot ? "info" : "ok";
 
     public string ConsolePrompt => _consoleTool == ConsoleTool.Fastboot
@@ -709,7 +709,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
     }
 
-    /// <summary>Manual: alterna el prompt entre ADB y fastboot sin depender del dispositivo seleccionado (#139).</summary>
+    /// <summary>Manual: alterna el prompt entre ADB y fastboot sin depender del dispositivo seleccionado.</summary>
     public void ToggleConsoleTool()
     {
         SetConsoleTool(_consoleTool == ConsoleTool.Adb ? ConsoleTool.Fastboot : ConsoleTool.Adb);
@@ -851,7 +851,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
     }
 
-    /// <summary>↑/↓ en prompt (#139): navega el historial real de comandos de la sesión.</summary>
+    /// <summary>↑/↓ en prompt: navega el historial real de comandos de la sesión.</summary>
     public bool BrowseConsoleHistory(int delta)
     {
         if (_commandHistory.Count == 0)
@@ -907,7 +907,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
     }
 
     public string Username => "@" + (_client.Username ?? _session.Username);
-    // What to tell a technician who cannot get in (#133).
+    // What to tell a technician who cannot get in.
     public string ServerText => _client.Endpoint?.ToString()
         ?? string.Join(" · ", ServerConfig.Servers.Select(s => s.ToString()));
 
@@ -954,7 +954,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
 
     public bool Stopped => _client.StoppedReason is not null;
 
-    /// <summary>What to tell the technician about why their session dropped (#125).</summary>
+    /// <summary>What to tell the technician about why their session dropped.</summary>
     public string StoppedText => _client.StoppedCode switch
     {
         "kicked" => T("t.stopped.kicked", "reason", _client.StoppedReason),
@@ -1056,7 +1056,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
     }
 
-    // ---- the profile this server shows before somebody contacts it (#112'g) ------
+    // ---- the profile this server shows before somebody contacts it ------
     public string PublicName => _client.PublicName;
     public string Whatsapp => _client.Whatsapp;
     /// <summary>Just for this technician to read out or copy.</summary>
@@ -1068,7 +1068,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
     bool _updateReady;
     public bool UpdateReady { get => _updateReady; private set => Set(ref _updateReady, value); }
 
-    // ---- What is new in this version (#138) -------------------------------------------------
+    // ---- What is new in this version -------------------------------------------------
     // The version the technician last acknowledged.
     public string NewsSeen => _settings.NewsSeen ?? "";
 
@@ -1092,7 +1092,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         OnPropertyChanged(nameof(StoppedText));
         OnPropertyChanged(nameof(CanReconnect));
         Log.Add(LogKind.Warning, T("t.log.update.failedinstall"));
-        // Look again later instead of re-downloading a bad file right away (#117).
+        // Look again later instead of re-downloading a bad file right away.
         _ = Task.Delay(TimeSpan.FromMinutes(30), _cts.Token).ContinueWith(_ => Desktop.Ui(() =>
         {
             _updateTried = null; // it must be able to be looked for again
@@ -1171,7 +1171,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
             if (!SelfUpdate.IsNewerThanRunning(staged))
             {
                 // The feed may publish the build before the .exe: installing a file that is not newer
-                // would not update at all, so it is thrown away (#117).
+                // would not update at all, so it is thrown away.
                 SelfUpdate.Discard(staged);
                 OnPropertyChanged(nameof(StoppedText));
                 OnPropertyChanged(nameof(CanReconnect));
@@ -1415,7 +1415,7 @@ public sealed partial class TechnicianViewModel : ObservableObject
         }
         OnPropertyChanged(nameof(ShowRequestBanner));
 
-        // One session just ended: what it cost and how the cloud rated it (#113'j).
+        // One session just ended: what it cost and how the cloud rated it.
         var ended = _client.LastSummary;
         // Compared by reference, not by value, so each summary object sounds and refreshes once. A
         // new summary with identical contents still counts as a new end.
@@ -1612,14 +1612,14 @@ public sealed partial class TechnicianViewModel : ObservableObject
 
         var mounted = views.Count(v => v.Mounted);
 
-        // A device was plugged in for somebody (#96): a distinct tone for news, not the alert.
+        // A device was plugged in for somebody: a distinct tone for news, not the alert.
         if (session is not null && mounted > _mounted)
         {
             Sounds.Play(Sound.Done);
         }
 
         // A device that will not mount: the technician has to know, and they may not be staring at
-        // this panel (#117). Once per failure, not every couple of seconds for as long as it lasts.
+        // this panel. Once per failure, not every couple of seconds for as long as it lasts.
         var newError = false;
         // Forgets errors for bus ids no longer listed, so a device that comes back and fails again
         // is announced again.
