@@ -205,13 +205,13 @@ public partial class ScreenWindow : HudWindow
         if (_ended) return;
         switch (code)
         {
-            case 0:
+            case ScreenState.Live:
                 Notice("");
                 break;
-            case 1:
+            case ScreenState.SecurePause:
                 Notice("t.screen.paused.secure");
                 break;
-            case 254:
+            case ScreenViewer.StateLost:
                 // Clearing this means the lost notice stays up until OnPainted sees a new picture.
                 _gotPicture = false;          // a new picture has to come before the wall goes
                 Notice("t.screen.lost");
@@ -614,9 +614,9 @@ public partial class ScreenWindow : HudWindow
         var k = e.Key == Key.System ? e.SystemKey : e.Key;
         // IME and dead keys, the Windows keys and Alt+Tab stay local.
         if (k is Key.None or Key.ImeProcessed or Key.DeadCharProcessed or Key.LWin or Key.RWin)
-            return 0;
+            return Key.None;
         // Alt+Tab stays with the local desktop; the Keys menu offers it for the customer instead.
-        if (k == Key.Tab && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) return 0;
+        if (k == Key.Tab && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) return Key.None;
         return k;
     }
 
@@ -628,7 +628,7 @@ public partial class ScreenWindow : HudWindow
         if (src == Key.F4 && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
             return;
         var key = RealKey(e);
-        if (key == 0) return;
+        if (key == Key.None) return;
         // KeyInterop returns an int virtual key; only the low 16 bits are kept. Map type 0 turns
         // the virtual key into its scan code.
         ushort vk = unchecked((ushort)KeyInterop.VirtualKeyFromKey(key));
@@ -646,7 +646,7 @@ public partial class ScreenWindow : HudWindow
     {
         if (!KeyboardToCustomer) return;
         var key = RealKey(e);
-        if (key == 0) return;
+        if (key == Key.None) return;
         ushort vk = unchecked((ushort)KeyInterop.VirtualKeyFromKey(key));
         _share.KeyUp(vk, unchecked((ushort)MapVirtualKeyW(vk, 0)),
             IsExtended(key), Mods());
