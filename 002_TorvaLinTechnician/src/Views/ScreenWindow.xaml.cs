@@ -461,9 +461,9 @@ public partial class ScreenWindow : HudWindow
         if (!maint) return;
         // Being hidden from capture shows the amber playing notice; otherwise the red visible
         // notice is shown.
-        bool pos = _maint.HiddenFromCapture;
-        MaintText.Text = Text.T(pos ? "t.screen.maint.playing" : "t.screen.maint.visible");
-        MaintText.Foreground = (Brush)FindResource(pos ? "B.Amber" : "B.Red");
+        bool hidden = _maint.HiddenFromCapture;
+        MaintText.Text = Text.T(hidden ? "t.screen.maint.playing" : "t.screen.maint.visible");
+        MaintText.Foreground = (Brush)FindResource(hidden ? "B.Amber" : "B.Red");
     }
 
     /// <summary>
