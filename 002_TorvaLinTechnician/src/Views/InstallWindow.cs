@@ -120,9 +120,8 @@ public partial class InstallWindow : HudWindow
         }
         // The callback opens the account window before this one closes, so the app keeps a window
         // open.
-        var portable = ContinueWithoutInstalling;
         Result = Outcome.Portable;
-        portable?.Invoke();
+        ContinueWithoutInstalling?.Invoke();
         CloseNow();
     }
 
