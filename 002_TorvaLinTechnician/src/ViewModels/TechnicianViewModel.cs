@@ -1692,12 +1692,12 @@ public sealed partial class TechnicianViewModel : ObservableObject
 
             foreach (var v in views.Where(x => x.Mounted))
             {
-                var ki = UsbModes.Detect(v.Info.Vid, v.Info.Pid, v.Info.Description);
-                if (!AdbFastbootConsole.SupportsAdbOrFastboot(ki.Kind))
+                var detected = UsbModes.Detect(v.Info.Vid, v.Info.Pid, v.Info.Description);
+                if (!AdbFastbootConsole.SupportsAdbOrFastboot(detected.Kind))
                 {
                     continue;
                 }
-                var tool = ki.Kind == UsbKind.Fastboot ? ConsoleTool.Fastboot : ConsoleTool.Adb;
+                var tool = detected.Kind == UsbKind.Fastboot ? ConsoleTool.Fastboot : ConsoleTool.Adb;
                 // The anchor is fixed on the first usable device, or on the picked one when it
                 // exists. Later devices still go through the auto-open step but do not move the
                 // target.
